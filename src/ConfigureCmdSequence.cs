@@ -444,6 +444,7 @@ namespace UniTerm
 						cf.ConnSendMessage("AT+W\r");
 						Console.WriteLine("Start AT+W escape");
 						subStep = 1;
+						lastResponseReceived = (arrCMD.Length == 2) ? arrCMD[1] : "";
 						break;
 					}
 					cf.toolStripStatusLabel1.Text = lastResponseReceived;

@@ -218,31 +218,36 @@ namespace UniTerm
             port.Encoding = LineEncoding;
             port.ReadTimeout = 500;
             port.Open();
-            SerialConn_BeginRead(port, new byte[4096]);
+            SerialConn_BeginRead(port, port.BaseStream, new byte[4096]);
             return port;
         }
 
-        private void SerialConn_BeginRead(SerialPort port, byte[] receiveBuffer)
+        /// <summary>
+        /// Mono reuses the descriptor of a closed port: a read still pending on it may take the
+        /// bytes of the next opening of the same line (they are handed on all the same), and that
+        /// opening's own read then fails with an IOException although its port is open.
+        /// </summary>
+        private void SerialConn_BeginRead(SerialPort port, Stream stream, byte[] receiveBuffer)
         {
-            port.BaseStream.BeginRead(receiveBuffer, 0, receiveBuffer.Length,
-                result => SerialConn_DataReceived(port, receiveBuffer, result), null);
+            stream.BeginRead(receiveBuffer, 0, receiveBuffer.Length,
+                result => SerialConn_DataReceived(port, stream, receiveBuffer, result), null);
         }
 
-        private void SerialConn_DataReceived(SerialPort port, byte[] receiveBuffer, IAsyncResult result)
+        private void SerialConn_DataReceived(SerialPort port, Stream stream, byte[] receiveBuffer, IAsyncResult result)
         {
             try
             {
                 int iRx = 0;
                 try
                 {
-                    iRx = port.BaseStream.EndRead(result);
+                    iRx = stream.EndRead(result);
                 }
-                catch (TimeoutException)
+                catch (Exception ex) when (ex is TimeoutException || (ex is IOException && port.IsOpen))
                 {
                 }
                 if (iRx > 0)
                     DataReceived(receiveBuffer, iRx);
-                SerialConn_BeginRead(port, receiveBuffer);
+                SerialConn_BeginRead(port, stream, receiveBuffer);
             }
             catch (Exception)
             {

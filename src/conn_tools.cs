@@ -554,12 +554,13 @@ namespace UniTerm
                                         handle_as_OK(line);
                                         }
                                     // An ERROR at step 5 with no extra exchange yet sends "AT+W"
-                                    // and starts the subStep exchange. The break leaves the line
-                                    // loop without consuming the line.
+                                    // and starts the subStep exchange. The line is consumed before
+                                    // the break leaves the line loop.
                                     if (subStep == 0 && sequenceStep == 5)
                                         {
                                         cf.ConnSendMessage("AT+W" +"\r");
                                         subStep = 1;
+                                        lastResponseReceived = (reslist0.Length == 2) ? reslist0[1] : "";
                                         break;
                                         }
                                     Console.WriteLine("E at " + sequenceStep + " " + lastResponseReceived);
@@ -880,6 +881,7 @@ namespace UniTerm
                                                 sequenceStep++;
                                                 cf.ReadStatusResultList[1] = "IP Port:    \t" + plist[1];
                                                 }
+                                            }
                                             else
                                                 {
                                                 cf.ReadStatusResultList[8] = "IP Address: \t";
@@ -891,7 +893,6 @@ namespace UniTerm
                                                 }
 
                                             
-                                            }
                                         }
                                     catch (System.Exception)
                                         {

@@ -28,7 +28,7 @@ public class TerminalConnectionTests
     internal static void Connect(TerminalForm form)
     {
         Ui.Click(form, "connectButton");
-        Ui.WaitFor(() => form.GetConnectionState() == TerminalForm.ConnectionState.Online, 20000, "Online");
+        Ui.WaitFor(() => form.toolStripStatusLabel1.Text == "Connection opened", 20000, "Online");
     }
 
     static void TypeAtiAndDisconnect(TerminalForm form)

@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -85,5 +87,33 @@ public static class Ui
     public static void Click(Control root, string buttonName)
     {
         Find<Button>(root, buttonName).PerformClick();
+    }
+}
+
+/// <summary>
+/// Answers the modal message boxes shown while it is in use, as a user pressing OK would, and
+/// records their texts.
+/// </summary>
+public sealed class MessageBoxes : IDisposable
+{
+    public readonly List<string> Texts = new List<string>();
+    private readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 200 };
+
+    public MessageBoxes()
+    {
+        timer.Tick += (s, e) =>
+        {
+            foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList())
+            {
+                Texts.Add((string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box));
+                box.Close();
+            }
+        };
+        timer.Start();
+    }
+
+    public void Dispose()
+    {
+        timer.Dispose();
     }
 }
