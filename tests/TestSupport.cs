@@ -88,6 +88,14 @@ public static class Ui
     {
         Find<Button>(root, buttonName).PerformClick();
     }
+
+    /// <summary>
+    /// Clicks the named item of one of the form's menus.
+    /// </summary>
+    public static void Menu(Form form, string itemName)
+    {
+        form.MainMenuStrip.Items.OfType<ToolStripMenuItem>().Select(menu => menu.DropDownItems[itemName]).Single(item => item != null).PerformClick();
+    }
 }
 
 /// <summary>
