@@ -752,7 +752,7 @@ namespace UniTerm
                 this.newValue = cmdText.Split('=')[1];
             }
             catch (Exception) { ; }
-            Form myinputForm = new myInputForm("PASSWORD", (Form)this);
+            Form myinputForm = new myInputForm("PORT", (Form)this);
             if (myinputForm.ShowDialog(this) == DialogResult.OK)
             {
                 this.SequenceDataGridView.Rows[rowIndex].Cells[0].Value = "AT#TCPPORT=" + this.newValue.Trim() + @"\r";
@@ -793,6 +793,7 @@ namespace UniTerm
         private System.Windows.Forms.ToolStripMenuItem changeUSERNAMEToolStripMenuItem;
         private System.Windows.Forms.ToolStripMenuItem changePASSWORDToolStripMenuItem;
         private System.Windows.Forms.ToolStripMenuItem changePORTNumberToolStripMenuItem;
+        private System.Windows.Forms.ToolStripMenuItem connectionToolStripMenuItem;
 
         protected override void Dispose(bool disposing)
         {
@@ -832,6 +833,7 @@ namespace UniTerm
             this.changeUSERNAMEToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.changePASSWORDToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.changePORTNumberToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.connectionToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.menuStrip1.SuspendLayout();
             this.statusStrip1.SuspendLayout();
             this.tableLayoutPanel1.SuspendLayout();
@@ -843,7 +845,8 @@ namespace UniTerm
             // 
             this.menuStrip1.Items.AddRange(new System.Windows.Forms.ToolStripItem[] {
             this.fileToolStripMenuItem,
-            this.editToolStripMenuItem});
+            this.editToolStripMenuItem,
+            this.connectionToolStripMenuItem});
             this.menuStrip1.Location = new System.Drawing.Point(0, 0);
             this.menuStrip1.Name = "menuStrip1";
             this.menuStrip1.Size = new System.Drawing.Size(672, 24);
@@ -1069,6 +1072,13 @@ namespace UniTerm
             this.changePORTNumberToolStripMenuItem.Size = new System.Drawing.Size(193, 22);
             this.changePORTNumberToolStripMenuItem.Text = "Change PORT number";
             this.changePORTNumberToolStripMenuItem.Click += new System.EventHandler(this.changePORTNumberToolStripMenuItem_Click);
+            // 
+            // connectionToolStripMenuItem
+            // 
+            this.connectionToolStripMenuItem.Name = "connectionToolStripMenuItem";
+            this.connectionToolStripMenuItem.Size = new System.Drawing.Size(81, 20);
+            this.connectionToolStripMenuItem.Text = "Connection";
+            this.connectionToolStripMenuItem.Click += new System.EventHandler(this.connectionToolStripMenuItem_Click);
             // 
             // SequenceEditorForm
             // 
