@@ -22,8 +22,8 @@ namespace UniTerm
     public class BatchConfigForm : Form
     {
         /// <summary>
-        /// Index of the Result cell in a loaded CSV line. The grid has 14 columns, so 13 is the
-        /// last one (colResult).
+        /// Grid column of the Result cell: the grid has 14 columns, so 13 is the last one
+        /// (colResult). A list line has no Select field, so there the Result is field 12.
         /// </summary>
         static int RESULT_IDX = 13;
         /// <summary>
@@ -574,13 +574,15 @@ namespace UniTerm
                                 {
 
                                     // ERROR to the port command (step 5) switches to the "/?>"
-                                    // prompt dialog through AT+W instead of advancing. 'break'
-                                    // leaves the line loop and waits for the prompt.
+                                    // prompt dialog through AT+W instead of advancing. The line is
+                                    // consumed, then 'break' leaves the line loop and waits for
+                                    // the prompt.
                                     if (subStep == 0 && sequenceStep == 5)
                                     {
                                         cf.ConnSendMessage("AT+W\r");
                                         System.Console.WriteLine("Start AT+W escape");
                                         subStep = 1;
+                                        lastResponseReceived = (ssCRS.Length == 2) ? ssCRS[1] : "";
                                         break;
                                     }
                                     else
@@ -1132,6 +1134,7 @@ namespace UniTerm
                                     {
                                         cf.ConnSendMessage("AT+W\r");
                                         subStep = 1;
+                                        lastResponseReceived = (ssCRS.Length == 2) ? ssCRS[1] : "";
                                         break;
                                     }
 
@@ -1710,6 +1713,8 @@ namespace UniTerm
             ReadStatusSeq = new batchReadStatusCmdSequence(this);
             ReadStatusSeq.setCmdList(ReadStatusCmdList);
             ConfigureSeq = new batchConfigureCmdSequence();
+            falseOKTimer.Interval = 1000;
+            falseOKTimer.Elapsed += new ElapsedEventHandler(falseOKTimer_Elapsed);
 
             DateTime logTime = DateTime.Now;
             int logIndex = 0;
@@ -2295,9 +2300,9 @@ namespace UniTerm
                         int lenClm2Nm = 0;
                         if (IsHeaderEnabled)
                         {
-                                // A line with fewer than 14 fields throws here and is skipped by
+                                // A line with fewer than 13 fields throws here and is skipped by
                                 // the outer catch.
-                                IsOnlyHeaderExist = (st[RESULT_IDX].Trim().Length == 0);
+                                IsOnlyHeaderExist = (st[RESULT_IDX - 1].Trim().Length == 0);
                         }
                         l.Add(IsOnlyHeaderExist);
                         
@@ -2386,9 +2391,9 @@ namespace UniTerm
                     switch (i)
                     {
                         case 5:
-                            // The check-box cell may hold a bool. This comparison turns anything
-                            // but the exact string "True" into "False".
-                            objFullPath = (((string)Row.Cells[i].Value == "True") ? "True" : "False");
+                            // The check-box cell holds the text "True" when loaded from a list and
+                            // a bool when ticked in the grid; anything else gives "False".
+                            objFullPath = ((Convert.ToString(Row.Cells[i].Value) == "True") ? "True" : "False");
                             break;
                         default: 
                             objFullPath = (string)Row.Cells[i].Value;
@@ -3401,8 +3406,8 @@ namespace UniTerm
 
 
         /// <summary>
-        /// Raises ConnectionStateChangedEvent on the UI thread with a message for the state. Going
-        /// offline re-enables the start controls.
+        /// Raises ConnectionStateChangedEvent on the UI thread with a message for the state. The
+        /// start controls are re-enabled by the batch thread when it ends, not on each Offline.
         /// </summary>
         public void ConnectionStateChangedEventCallback(TerminalForm.ConnectionState State)
         {
@@ -3427,9 +3432,6 @@ namespace UniTerm
                             break;
                         case (TerminalForm.ConnectionState.Offline):
                             args.Message = "Connection closed";
-                            startBatchConfigButton.Enabled = true;
-                            UpdateModeCB.Enabled = true;
-                            ModemPortComboBox.Enabled = true;
                             break;
                         case (TerminalForm.ConnectionState.Dialing):
                             args.Message = "Dialing number";
@@ -3738,14 +3740,14 @@ namespace UniTerm
                         }
                     }
 
-                    // Success means the configure sequence reached step 11 (the restart command).
-                    // A timeout or abort before that counts as failure.
-                    if (ConfigureSeq.sequenceStep == 11)
+                    // Success means the configure sequence reached step 11 (the restart command),
+                    // or 12 once that got its OK. A timeout or abort before that counts as failure.
+                    if (ConfigureSeq.sequenceStep >= 11)
                         LogAddCR("Writing configuration completed: " + IpAddress + ":" + ipPort, Color.Black);
 
                     CloseConnection();
 
-                    if (ConfigureSeq.sequenceStep != 11)
+                    if (ConfigureSeq.sequenceStep < 11)
                         return false;
                 }
 
@@ -3849,11 +3851,12 @@ namespace UniTerm
                 // Code page 28591 (ISO-8859-1) maps each byte to one character, so values above
                 // 127 pass through unchanged for RemoveParity.
                 ModemConn.Encoding = Encoding.GetEncoding(28591);
-                ModemConn.DataReceived += new System.IO.Ports.SerialDataReceivedEventHandler(SerialConn_DataReceived);
                 ModemConn.NewLine = "\r\n";
                 ModemConn.ReadTimeout = 250;
                 ModemConn.WriteTimeout = 250;
                 ModemConn.Open();
+                // Mono never raises DataReceived, so the port is read as the TCP link is.
+                TerminalForm.BeginSerialRead(ModemConn, (buffer, count) => MessageReceivedEventCallback(ModemConn.Encoding.GetString(buffer, 0, count)));
                 if (ModemConn.IsOpen)
                 {
                     if (ModemDialNumber == null) ModemDialNumber = "";
@@ -3965,13 +3968,13 @@ namespace UniTerm
                                     }
                                 }
                                 
-                                if (ConfigureSeq.sequenceStep == 11)
+                                if (ConfigureSeq.sequenceStep >= 11)
                                     LogAddCR("Writing configuration completed", Color.Black);
 
                                 Thread.Sleep(1000);
                                 disconnectCSD();
 
-                                if (ConfigureSeq.sequenceStep != 11)
+                                if (ConfigureSeq.sequenceStep < 11)
                                     return false;
                             }
 

@@ -218,22 +218,29 @@ namespace UniTerm
             port.Encoding = LineEncoding;
             port.ReadTimeout = 500;
             port.Open();
-            SerialConn_BeginRead(port, port.BaseStream, new byte[4096]);
+            BeginSerialRead(port, DataReceived);
             return port;
         }
 
         /// <summary>
-        /// Mono reuses the descriptor of a closed port: a read still pending on it may take the
-        /// bytes of the next opening of the same line (they are handed on all the same), and that
-        /// opening's own read then fails with an IOException although its port is open.
+        /// Reads the port with BeginRead, re-armed after each chunk and after each read timeout,
+        /// until the port is closed. Mono reuses the descriptor of a closed port: a read still
+        /// pending on it may take the bytes of the next opening of the same line (they are handed
+        /// on all the same), and that opening's own read then fails with an IOException although
+        /// its port is open.
         /// </summary>
-        private void SerialConn_BeginRead(SerialPort port, Stream stream, byte[] receiveBuffer)
+        public static void BeginSerialRead(SerialPort port, Action<byte[], int> received)
         {
-            stream.BeginRead(receiveBuffer, 0, receiveBuffer.Length,
-                result => SerialConn_DataReceived(port, stream, receiveBuffer, result), null);
+            SerialConn_BeginRead(port, port.BaseStream, new byte[4096], received);
         }
 
-        private void SerialConn_DataReceived(SerialPort port, Stream stream, byte[] receiveBuffer, IAsyncResult result)
+        private static void SerialConn_BeginRead(SerialPort port, Stream stream, byte[] receiveBuffer, Action<byte[], int> received)
+        {
+            stream.BeginRead(receiveBuffer, 0, receiveBuffer.Length,
+                result => SerialConn_DataReceived(port, stream, receiveBuffer, received, result), null);
+        }
+
+        private static void SerialConn_DataReceived(SerialPort port, Stream stream, byte[] receiveBuffer, Action<byte[], int> received, IAsyncResult result)
         {
             try
             {
@@ -246,8 +253,8 @@ namespace UniTerm
                 {
                 }
                 if (iRx > 0)
-                    DataReceived(receiveBuffer, iRx);
-                SerialConn_BeginRead(port, stream, receiveBuffer);
+                    received(receiveBuffer, iRx);
+                SerialConn_BeginRead(port, stream, receiveBuffer, received);
             }
             catch (Exception)
             {

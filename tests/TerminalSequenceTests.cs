@@ -56,7 +56,7 @@ public class TerminalSequenceTests
     public void WriteConfigurationOverSerialChangesTheDeviceAndThePortSpeed()
     {
         using (StandIn device = StandIn.WithLines(65113))
-        using (MessageBoxes boxes = new MessageBoxes())
+        using (Dialogs boxes = new Dialogs())
         using (TerminalForm form = Terminal(0, port: StandIn.DirectLine))
         {
             Connect(form);
@@ -89,7 +89,7 @@ public class TerminalSequenceTests
     public void WriteConfigurationSetsALockedPortThroughTheAtWMenu()
     {
         using (StandIn device = new StandIn(65114, "--locked-port"))
-        using (MessageBoxes boxes = new MessageBoxes())
+        using (Dialogs boxes = new Dialogs())
         using (TerminalForm form = Terminal(2, address: "127.0.0.1", ipPort: "65114"))
         {
             Connect(form);

@@ -99,22 +99,33 @@ public static class Ui
 }
 
 /// <summary>
-/// Answers the modal message boxes shown while it is in use, as a user pressing OK would, and
-/// records their texts.
+/// Answers the modal dialogs shown while it is in use, as a user would: a message box is closed
+/// (OK) and its text recorded; a file dialog gets the next of the given paths typed into its file
+/// name box, then Open or Save.
 /// </summary>
-public sealed class MessageBoxes : IDisposable
+public sealed class Dialogs : IDisposable
 {
     public readonly List<string> Texts = new List<string>();
+    private readonly Queue<string> paths;
     private readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 200 };
 
-    public MessageBoxes()
+    public Dialogs(params string[] filePaths)
     {
+        paths = new Queue<string>(filePaths);
         timer.Tick += (s, e) =>
         {
-            foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList())
+            foreach (Form box in Application.OpenForms.Cast<Form>().ToList())
             {
-                Texts.Add((string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box));
-                box.Close();
+                if (box.GetType().Name == "MessageBoxForm")
+                {
+                    Texts.Add((string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box));
+                    box.Close();
+                }
+                else if (box.GetType().Name == "DialogForm" && paths.Count > 0)
+                {
+                    box.Controls.OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = paths.Dequeue();
+                    box.Controls.OfType<Button>().First(b => b.Text == "Open" || b.Text == "Save").PerformClick();
+                }
             }
         };
         timer.Start();

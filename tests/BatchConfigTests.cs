@@ -1,0 +1,112 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using UniTerm;
+using Xunit;
+using static TerminalConnectionTests;
+
+public class BatchConfigTests
+{
+    internal const string ListHeader = "DeviceName;Phone;IP;IP port;GPRS On;APN;user;password;new IP port;baud;format;RS485;Result;";
+
+    internal static string TempFile(string name, params string[] lines)
+    {
+        string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + "-" + name);
+        if (lines.Length > 0)
+            File.WriteAllLines(path, lines);
+        return path;
+    }
+
+    /// <summary>
+    /// A batch window opened from the main window's menu item.
+    /// </summary>
+    internal static BatchConfigForm Batch(TerminalForm form, string menuItem)
+    {
+        Ui.Menu(form, menuItem);
+        return Application.OpenForms.OfType<BatchConfigForm>().Single();
+    }
+
+    internal static DataGridView Grid(BatchConfigForm batch)
+    {
+        return Ui.Find<DataGridView>(batch, "dataGridView1");
+    }
+
+    internal static string BatchLog(BatchConfigForm batch)
+    {
+        return Ui.Find<RichTextBox>(batch, "richTextBox1").Text;
+    }
+
+    internal static void RunBatch(BatchConfigForm batch, int timeoutMs)
+    {
+        Ui.Click(batch, "startBatchConfigButton");
+        Ui.WaitFor(() => BatchLog(batch).Contains("Finished "), timeoutMs, "the end of the batch");
+    }
+
+    internal static object Cell(BatchConfigForm batch, int row, string column)
+    {
+        return Grid(batch).Rows[row].Cells[column].Value;
+    }
+
+    [Fact]
+    public void TcpBatchWithConfigurationFileConfiguresEachSelectedDevice()
+    {
+        string list = TempFile("devices.csv", ListHeader,
+            "dev1;;127.0.0.1;65141;;;;;;;;;;", "dev2;;127.0.0.1;65142;;;;;;;;;;", "dev3;;127.0.0.1;65143;;;;;;;;;;");
+        string config = TempFile("batch.cfg", "AT+G1", "AT+CGDCONT=1,IP,batch.apn", "AT#USERID=bu", "AT#PASSW=bp",
+            "AT#TCPPORT=65440", "AT+2", "AT#RS485=4");
+        string saved = TempFile("saved.csv");
+        using (StandIn dev1 = new StandIn(65141))
+        using (StandIn dev2 = new StandIn(65142))
+        using (Dialogs dialogs = new Dialogs(list, config, saved, saved))
+        using (TerminalForm form = Terminal(2))
+        using (BatchConfigForm batch = Batch(form, "batchConfigurationToolStripMenuItem"))
+        {
+            Ui.Click(batch, "loadButton");
+            Ui.WaitFor(() => Grid(batch).RowCount == 4, 10000, "the list");
+            Grid(batch).Rows[2].Cells["colSelect"].Value = false;
+            Ui.Click(batch, "BCFBrowseFWButton");
+            Ui.WaitFor(() => BatchLog(batch).Contains("loaded configuration processed"), 10000, "the configuration file");
+            Ui.Click(batch, "startBatchConfigButton");
+            Ui.WaitFor(() => (string)Cell(batch, 0, "colResult") != "", 60000, "the first device");
+            Assert.False(Ui.Find<Button>(batch, "startBatchConfigButton").Enabled);
+            Ui.WaitFor(() => BatchLog(batch).Contains("Finished "), 60000, "the end of the batch");
+
+            Assert.Equal("configuration OK (IP)", Cell(batch, 0, "colResult"));
+            Assert.Equal("configuration OK (IP)", Cell(batch, 1, "colResult"));
+            Assert.Equal("", Cell(batch, 2, "colResult"));
+            foreach (StandIn device in new[] { dev1, dev2 })
+                foreach (string value in new[] { "gprs=1", "apn=batch.apn", "user=bu", "password=bp", "tcpport=65440", "serialcode=2", "rs485=4" })
+                    Assert.Contains(value, device.State);
+            Assert.Contains("Finished 3 of 3", File.ReadAllText(Ui.Find<TextBox>(batch, "tbLogFileName").Text));
+
+            Ui.Click(batch, "SaveButton");
+            Ui.WaitFor(() => dialogs.Texts.Contains("list saved."), 10000, "the saved list");
+            Ui.Click(batch, "loadButton");
+            Ui.WaitFor(() => Grid(batch).RowCount == 4, 10000, "the saved list reloaded");
+            Assert.Equal(new object[] { false, false, true }, Enumerable.Range(0, 3).Select(r => Cell(batch, r, "colSelect")).ToArray());
+            Assert.Equal("configuration OK (IP)", Cell(batch, 0, "colResult"));
+        }
+    }
+
+    [Fact]
+    public void TcpFallingBackToCsdReachesDeviceWithClosedTcpPort()
+    {
+        string list = TempFile("devices.csv", ListHeader, "csd1;" + StandIn.Number + ";127.0.0.1;65149;False;csd.apn;;;;2400;8,N,1;2-Wire;;");
+        using (StandIn device = StandIn.WithLines(65144))
+        using (Dialogs dialogs = new Dialogs(list))
+        using (TerminalForm form = Terminal(2))
+        using (BatchConfigForm batch = Batch(form, "batchConfigurationToolStripMenuItem"))
+        {
+            Ui.Find<ComboBox>(batch, "ModemPortComboBox").SelectedItem = StandIn.ModemLine;
+            Ui.Find<ComboBox>(batch, "UpdateModeCB").SelectedIndex = 2;
+            Ui.Click(batch, "loadButton");
+            Ui.WaitFor(() => Grid(batch).RowCount == 2, 10000, "the list");
+            Grid(batch).Rows[0].Cells["GPRSON"].Value = true;
+            RunBatch(batch, 120000);
+            Assert.Equal("configuration OK (CSD)", Cell(batch, 0, "colResult"));
+            foreach (string value in new[] { "gprs=1", "apn=csd.apn", "serialcode=4", "rs485=2" })
+                Assert.Contains(value, device.State);
+        }
+    }
+}
