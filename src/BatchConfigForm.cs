@@ -3485,40 +3485,6 @@ namespace UniTerm
         private SerialPort ModemConn = null;
 
         /// <summary>
-        /// The serial port may raise this on its own thread. The text read is handed on to the same
-        /// handler that TCP data uses.
-        /// </summary>
-        private void SerialConn_DataReceived(object sender, System.IO.Ports.SerialDataReceivedEventArgs e)
-        {
-            if (e.EventType == System.IO.Ports.SerialData.Eof)
-            {
-            }
-            string line = "";
-            try
-            {
-                line = ModemConn.ReadExisting();
-            }
-            catch (TimeoutException)
-            {
-                try
-                {
-                    line = ModemConn.ReadExisting();
-                }
-                catch
-                {
-                }
-            }
-            catch (Exception)
-            {
-            }
-
-            if (line.Length > 0)
-            {
-                MessageReceivedEventCallback(line);
-            }
-        }
-
-        /// <summary>
         /// Calls the form's own handler directly. MessageReceivedEvent is only checked for having a
         /// subscriber.
         /// </summary>
