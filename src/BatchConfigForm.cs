@@ -3821,7 +3821,7 @@ namespace UniTerm
                 ModemConn.ReadTimeout = 250;
                 ModemConn.WriteTimeout = 250;
                 ModemConn.Open();
-                // Mono never raises DataReceived, so the port is read as the TCP link is.
+                // Mono never raises DataReceived, so the port is read by TerminalForm.BeginSerialRead.
                 TerminalForm.BeginSerialRead(ModemConn, (buffer, count) => MessageReceivedEventCallback(ModemConn.Encoding.GetString(buffer, 0, count)));
                 if (ModemConn.IsOpen)
                 {

@@ -900,16 +900,16 @@ namespace UniTerm
                     openedLocally = true;
                     comPort.Open(); 
                 }
-                comPort.ReadExisting();
+                comPort.DiscardInBuffer();
                 StartBootloader(fwdata.Length);
                 comPort.Write("AT#LOAD=0\r");
-                comPort.ReadExisting();
+                comPort.DiscardInBuffer();
                 // Order matters: wait for OK to AT#LOAD, then for the loader's 'C' before XMODEM
                 // starts, so the first packet is not sent before the receiver is ready. ReadTo
                 // throws on timeout, and the catch then reports it.
                 comPort.ReadTo("OK");
                 Thread.Sleep(50);
-                comPort.ReadExisting();
+                comPort.DiscardInBuffer();
                 comPort.ReadTo("C");
 
                 SetText("Sending file, please wait...");
@@ -920,33 +920,33 @@ namespace UniTerm
                 {
                     SetText("File transfer successful (" + count + " bytes sent). Restarting device ...");
                     Thread.Sleep(1000);
-                    comPort.ReadExisting();
+                    comPort.DiscardInBuffer();
                     comPort.Write("AT+R\r");
                     
                     if(cf.ConnType == 0)
                     {
                         comPort.ReadTo("OK");
                         Thread.Sleep(100);
-                        comPort.ReadExisting();
+                        comPort.DiscardInBuffer();
                     }else if(cf.ConnType == 1)
                     {                      
                         // On this link the modem is escaped to command mode with "+++", surrounded
                         // by guard pauses, then hung up with ATH. Each command is sent twice in
                         // case the first is missed.
                         Thread.Sleep(2000);
-                        comPort.ReadExisting();
+                        comPort.DiscardInBuffer();
                         comPort.Write("+++");
                         Thread.Sleep(2000);
-                        comPort.ReadExisting();
+                        comPort.DiscardInBuffer();
                         comPort.Write("+++");
                         Thread.Sleep(2000);
-                        comPort.ReadExisting();
+                        comPort.DiscardInBuffer();
                         comPort.Write("ATH\r");
                         Thread.Sleep(2000);
                         comPort.Write("ATH\r");
                         comPort.ReadTo("OK");
                         Thread.Sleep(100);
-                        comPort.ReadExisting();
+                        comPort.DiscardInBuffer();
                         cf.ConnectionStateChanedEventCallback(TerminalForm.ConnectionState.Offline);  
                     }  
                     comPort.Close();

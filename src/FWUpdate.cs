@@ -808,16 +808,16 @@ namespace UniTerm
 			openedLocally = true;
 			comPort.Open();
 		}
-		comPort.ReadExisting();
+		comPort.DiscardInBuffer();
 		StartBootloader(FWUpdateFileData.Length);
 		comPort.Write("AT#LOAD=0\r");
-		comPort.ReadExisting();
+		comPort.DiscardInBuffer();
 		// ReadTo blocks until OK arrives or the port's read timeout raises an exception, which the
 		// catch below turns into status 6.
 		comPort.ReadTo("OK");
 		System.Threading.Thread.Sleep(50);
 
-		comPort.ReadExisting();
+		comPort.DiscardInBuffer();
 			// Waits for the receiver's 'C', the XMODEM-CRC start request, before sending.
 			comPort.ReadTo("C");
 
@@ -836,7 +836,7 @@ namespace UniTerm
 					SetText("File transfer successful (" + TotalBytesSent + " bytes sent). Restarting device ...");
 					// Port valid, time to restart the module
 					System.Threading.Thread.Sleep(1000);
-					comPort.ReadExisting();
+					comPort.DiscardInBuffer();
 					comPort.Write("AT+R\r");
 
 					if (!(FWUpdateStatus == 4))
@@ -849,21 +849,21 @@ namespace UniTerm
 					{
 						// restart connection
 						System.Threading.Thread.Sleep(2000);
-						comPort.ReadExisting();
+						comPort.DiscardInBuffer();
 						// Each "+++" escape sequence is surrounded by 2 s of silence, which it
 						// needs to be recognised as a command rather than data.
 						comPort.Write("+++");
 						System.Threading.Thread.Sleep(2000);
-						comPort.ReadExisting();
+						comPort.DiscardInBuffer();
 						comPort.Write("+++");
 						System.Threading.Thread.Sleep(2000);
-						comPort.ReadExisting();
+						comPort.DiscardInBuffer();
 						comPort.Write("AT" + "H" + "\r");
 						System.Threading.Thread.Sleep(2000);
 						comPort.Write("ATH" + "\r");
 						comPort.ReadTo("OK");
                         System.Threading.Thread.Sleep(100);
-                        comPort.ReadExisting();
+                        comPort.DiscardInBuffer();
 						bcf.ConnectionStateChangedEventCallback(TerminalForm.ConnectionState.Offline);
 					}
 						comPort.Close();

@@ -208,58 +208,45 @@ namespace UniTerm
         }
 
         /// <summary>
-        /// Mono never raises SerialPort.DataReceived, so the port is read the way the TCP link is:
-        /// with BeginRead, re-armed after each chunk and after each read timeout.
+        /// Mono never raises SerialPort.DataReceived, so the port is read by BeginSerialRead.
         /// </summary>
         private SerialPort OpenSerialPort(string name, int baudRate, int dataBits, Parity parity, StopBits stopBits, Handshake handshake)
         {
             SerialPort port = new SerialPort(name, baudRate, parity, dataBits, stopBits);
             port.Handshake = handshake;
             port.Encoding = LineEncoding;
-            port.ReadTimeout = 500;
             port.Open();
             BeginSerialRead(port, DataReceived);
             return port;
         }
 
         /// <summary>
-        /// Reads the port with BeginRead, re-armed after each chunk and after each read timeout,
-        /// until the port is closed. Mono reuses the descriptor of a closed port: a read still
-        /// pending on it may take the bytes of the next opening of the same line (they are handed
-        /// on all the same), and that opening's own read then fails with an IOException although
-        /// its port is open.
+        /// Reads the port on a background thread until it is closed, taking only what BytesToRead
+        /// says has arrived, so that no read is left pending: under Mono a read pending on a closed
+        /// port takes the first bytes of the next opening of the same line, which the firmware
+        /// uploads open again.
         /// </summary>
         public static void BeginSerialRead(SerialPort port, Action<byte[], int> received)
         {
-            SerialConn_BeginRead(port, port.BaseStream, new byte[4096], received);
-        }
-
-        private static void SerialConn_BeginRead(SerialPort port, Stream stream, byte[] receiveBuffer, Action<byte[], int> received)
-        {
-            stream.BeginRead(receiveBuffer, 0, receiveBuffer.Length,
-                result => SerialConn_DataReceived(port, stream, receiveBuffer, received, result), null);
-        }
-
-        private static void SerialConn_DataReceived(SerialPort port, Stream stream, byte[] receiveBuffer, Action<byte[], int> received, IAsyncResult result)
-        {
-            try
+            new Thread(() =>
             {
-                int iRx = 0;
+                byte[] receiveBuffer = new byte[4096];
                 try
                 {
-                    iRx = stream.EndRead(result);
+                    while (port.IsOpen)
+                    {
+                        int count = Math.Min(port.BytesToRead, receiveBuffer.Length);
+                        if (count > 0)
+                            received(receiveBuffer, port.Read(receiveBuffer, 0, count));
+                        else
+                            Thread.Sleep(20);
+                    }
                 }
-                catch (Exception ex) when (ex is TimeoutException || (ex is IOException && port.IsOpen))
+                catch (Exception)
                 {
+                    // The port was closed: the read loop ends here.
                 }
-                if (iRx > 0)
-                    received(receiveBuffer, iRx);
-                SerialConn_BeginRead(port, stream, receiveBuffer, received);
-            }
-            catch (Exception)
-            {
-                // The port was closed: the read loop ends here.
-            }
+            }) { IsBackground = true }.Start();
         }
 
         private void TcpConn_Connect(IAsyncResult result)

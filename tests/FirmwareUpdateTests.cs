@@ -32,6 +32,21 @@ public class FirmwareUpdateTests
         Assert.All(received.Skip(image.Length), b => Assert.Equal(0x1A, b));
     }
 
+    /// <summary>
+    /// Connects the main window, uploads the file in the firmware update window and waits for
+    /// the given end line in the main window's log.
+    /// </summary>
+    static void Upload(TerminalForm form, string path, string end)
+    {
+        Connect(form);
+        Ui.Menu(form, "firmwareUpdateToolStripMenuItem");
+        Form bootloader = Application.OpenForms.OfType<BootloaderForm>().Single();
+        Ui.Find<TextBox>(bootloader, "textBox1").Text = path;
+        Ui.Click(bootloader, "button2");
+        Ui.WaitFor(() => Log(form).Contains(end), 60000, "the end of the upload");
+        bootloader.Close();
+    }
+
     [Fact]
     public void UploadOverTcpDeliversTheFileAndRestartsTheDevice()
     {
@@ -40,15 +55,22 @@ public class FirmwareUpdateTests
         using (StandIn device = new StandIn(65121))
         using (TerminalForm form = Terminal(2, address: "127.0.0.1", ipPort: "65121"))
         {
-            Connect(form);
-            Ui.Menu(form, "firmwareUpdateToolStripMenuItem");
-            Form bootloader = Application.OpenForms.OfType<BootloaderForm>().Single();
-            Ui.Find<TextBox>(bootloader, "textBox1").Text = path;
-            Ui.Click(bootloader, "button2");
-            Ui.WaitFor(() => Log(form).Contains("Firmware update successful"), 60000, "the end of the upload");
+            Upload(form, path, "Firmware update successful");
             Ui.WaitFor(() => form.GetConnectionState() == TerminalForm.ConnectionState.Offline, 10000, "Offline");
             AssertReceived(image, Path.Combine(device.Folder, "firmware.bin"));
-            bootloader.Close();
+        }
+    }
+
+    [Fact]
+    public void UploadOverDirectLineDeliversTheFile()
+    {
+        byte[] image;
+        string path = FirmwareFile(out image);
+        using (StandIn device = StandIn.WithLines(65122))
+        using (TerminalForm form = Terminal(0, port: StandIn.DirectLine))
+        {
+            Upload(form, path, "Update Finished");
+            AssertReceived(image, Path.Combine(device.Folder, "firmware.bin"));
         }
     }
 }
