@@ -1663,10 +1663,6 @@ namespace UniTerm
                 {
                     sequenceState = 6;
                     sequenceTimer.Enabled = false;
-                    // The timeout handler is detached here and never re-attached by the shown
-                    // code. After the first abort, a read timeout no longer ends the sequence
-                    // through sequenceTimer.
-                    sequenceTimer.Elapsed -= seqHndlr;
                 }
                 if (stepTimer.Enabled)
                 {
@@ -2504,6 +2500,9 @@ namespace UniTerm
                                                 case "2-Wire":
                                                     expandedCfg.Add("AT#RS485=2");
                                                     break;
+                                                case "Disable":
+                                                    expandedCfg.Add("AT#RS485=0");
+                                                    break;
                                             }
                                         }
                                         break;
@@ -2542,6 +2541,7 @@ namespace UniTerm
                 cfgAPN = cfgUSER = cfgPASS = "";
                 GPRS_Checked = false;
                 cfgRS485 = "0";
+                RS485Mode_Checked = false;
                 foreach (string line in cfg)
                 {
                     if (myEquals("AT+G", line))
@@ -2833,12 +2833,12 @@ namespace UniTerm
                         {
                         }
 
-                        string tempIpPort = ((string)row.Cells["colIpPort"].Value).Trim();
+                        string tempIpPort = Convert.ToString(row.Cells["colIpPort"].Value).Trim();
                         // The new port column is only checked when per-row settings are in use
                         // (not firmware mode, no loaded configuration file).
                         if (!bcfFWUPMode && !cfgLoaded)
                         {
-                            tempIpPort = ((string)row.Cells["NewIPPort"].Value).Trim();
+                            tempIpPort = Convert.ToString(row.Cells["NewIPPort"].Value).Trim();
                             if (tempIpPort.Length > 0)
                             {
                                 try
@@ -2895,7 +2895,7 @@ namespace UniTerm
                                     ipAddressValid = false;
                                 }
 
-                                tempIpPort = ((string)row.Cells["colIpPort"].Value).Trim();
+                                tempIpPort = Convert.ToString(row.Cells["colIpPort"].Value).Trim();
                                 if (tempIpPort.Length > 0)
                                 {
                                     try
@@ -2947,7 +2947,7 @@ namespace UniTerm
                                     LogAddCR("ERROR processing IP Address", Color.Red);
                                 }
 
-                                tempIpPort = ((string)row.Cells["colIpPort"].Value).Trim();
+                                tempIpPort = Convert.ToString(row.Cells["colIpPort"].Value).Trim();
                                 if (tempIpPort.Length > 0)
                                 {
                                     try

@@ -109,4 +109,64 @@ public class BatchConfigTests
                 Assert.Contains(value, device.State);
         }
     }
+
+    [Fact]
+    public void TypedRowAndRs485DisableAreConfiguredPerDevice()
+    {
+        string list = TempFile("devices.csv", ListHeader, "dev1;;127.0.0.1;65161;;;;;;9600;8,N,1;Disable;;");
+        using (StandIn dev1 = new StandIn(65161))
+        using (StandIn dev2 = new StandIn(65162))
+        using (Dialogs dialogs = new Dialogs(list))
+        using (TerminalForm form = Terminal(2))
+        using (BatchConfigForm batch = Batch(form, "batchConfigurationToolStripMenuItem"))
+        {
+            Ui.Click(batch, "loadButton");
+            Ui.WaitFor(() => Grid(batch).RowCount == 2, 10000, "the list");
+            DataGridViewRow typed = Grid(batch).Rows[Grid(batch).Rows.Add()];
+            typed.Cells["colSelect"].Value = true;
+            typed.Cells["colDeviceName"].Value = "dev2";
+            typed.Cells["colIpAddress"].Value = "127.0.0.1";
+            typed.Cells["colIpPort"].Value = "65162";
+            typed.Cells["NewBaudrate"].Value = "4800";
+            typed.Cells["NewFormat"].Value = "8,N,1";
+            RunBatch(batch, 120000);
+            Assert.Equal("configuration OK (IP)", Cell(batch, 0, "colResult"));
+            Assert.Equal("configuration OK (IP)", Cell(batch, 1, "colResult"));
+            Assert.Contains("rs485=0", dev1.State);
+            foreach (string value in new[] { "serialcode=2", "rs485=65535", "tcpport=65162" })
+                Assert.Contains(value, dev2.State);
+        }
+    }
+
+    static int Count(string text, string line)
+    {
+        return text.Split(new[] { line }, StringSplitOptions.None).Length - 1;
+    }
+
+    /// <summary>
+    /// After a first batch, Stop pressed while the second waits before its read ends that read
+    /// and the configuration after it by their own timeouts.
+    /// </summary>
+    [Fact]
+    public void StopDuringTheFirstDeviceOfASecondBatchEndsIt()
+    {
+        string list = TempFile("devices.csv", ListHeader, "dev1;;127.0.0.1;65163;;;;;;;;;;");
+        using (new StandIn(65163))
+        using (Dialogs dialogs = new Dialogs(list))
+        using (TerminalForm form = Terminal(2))
+        using (BatchConfigForm batch = Batch(form, "batchConfigurationToolStripMenuItem"))
+        {
+            Ui.Click(batch, "loadButton");
+            Ui.WaitFor(() => Grid(batch).RowCount == 2, 10000, "the list");
+            RunBatch(batch, 60000);
+            // The ended batch thread enables Start once more a second later.
+            Ui.Pump(1500);
+            Grid(batch).Rows[0].Cells["colSelect"].Value = true;
+            Ui.Click(batch, "startBatchConfigButton");
+            Ui.WaitFor(() => Count(BatchLog(batch), "Connected to device") == 2, 20000, "the second connection");
+            Ui.Click(batch, "stopBatchButton");
+            Ui.WaitFor(() => Count(BatchLog(batch), "op finished : 2") == 2, 60000, "the end of the stopped device");
+            Ui.WaitFor(() => Ui.Find<Button>(batch, "startBatchConfigButton").Enabled, 5000, "Start enabled again");
+        }
+    }
 }
