@@ -169,10 +169,10 @@ namespace UniTerm
 				lastResponseReceived = "";
 				sequenceState = 2;
 
-				cf.ConnSendMessage(msg);
-				// The flag is cleared after the send. A reply handled on another thread in between
-				// would still be accepted as the answer to this step.
+				// The flag is cleared before the send, so a quick reply handled on the UI thread
+				// is taken as the answer to this step.
 				responseReceived = false;
+				cf.ConnSendMessage(msg);
 				Thread.Sleep(50);
 				return true;
 			}
@@ -398,7 +398,7 @@ namespace UniTerm
 
 							}
 							else 
-							{ sequenceStep += 2; 
+							{ sequenceStep++; 
 							continue; }
 							break;
 						case 8:
@@ -485,7 +485,7 @@ namespace UniTerm
 				{
 					if (sequenceStep < cmdList.Length) {
 						if (lastLine.Length > 0) {
-							if ( String.Equals(cmdList[sequenceStep], Unescaper.Right(lastLine, validResponseLocal.Length), StringComparison.OrdinalIgnoreCase) ) {
+							if ( String.Equals(cmdList[sequenceStep], Unescaper.Right(lastLine, cmdList[sequenceStep].Length), StringComparison.OrdinalIgnoreCase) ) {
 
 							}
 							else {

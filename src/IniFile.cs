@@ -57,9 +57,9 @@ namespace UniTerm
         {
             StringBuilder temp = new StringBuilder(255);
             GetPrivateProfileString(Section, Key, Default.ToString(), temp, 255, path);
-            // Int32.Parse throws if the stored text is not an integer, including when a truncated
-            // or empty value comes back.
-            return Int32.Parse(temp.ToString());
+            // Stored text that is not an integer, such as an empty value, gives the default.
+            int value;
+            return Int32.TryParse(temp.ToString(), out value) ? value : Default;
         }
     }
 }

@@ -208,9 +208,11 @@ namespace UniTerm
                 this.sequenceCount = this.SequenceDataGridView.Rows.Count - 1;
                 this.SequenceProgressBar.Maximum = this.sequenceCount-1;
                 this.SequenceProgressBar.Value = 0;
-                // The result is not checked. sequenceRunning is set even if the first send fails.
-                SequenceSend(this.sequenceIndex);
-                this.sequenceRunning = true;
+                // A first send that fails ends the sequence at once, as a later one does.
+                if (SequenceSend(this.sequenceIndex))
+                    this.sequenceRunning = true;
+                else
+                    this.SequenceStop();
             }
         }
 
@@ -232,7 +234,8 @@ namespace UniTerm
                 try
                 {
                     string msgPayloadStr = Unescaper.Unescape((string)this.SequenceDataGridView[0, sn].Value);
-                    delayMs = Convert.ToInt32(this.SequenceDataGridView[2, sn].Value);
+                    string timeout = Convert.ToString(this.SequenceDataGridView[2, sn].Value);
+                    delayMs = timeout.Length == 0 ? 0 : Convert.ToInt32(timeout);
                     // The timeout column is clamped to at least 200 ms. An empty cell converts to
                     // 0 and so also becomes 200 ms.
                     if (delayMs < 200)
@@ -242,7 +245,7 @@ namespace UniTerm
                     // matching reply arrives in time, sequenceTimer_Elapsed stops the whole
                     // sequence.
                     this.sequenceTimer.Start();
-                    this.validResponse = Unescaper.Unescape((string)this.SequenceDataGridView[1, this.sequenceIndex].Value);
+                    this.validResponse = Unescaper.Unescape((string)this.SequenceDataGridView[1, sn].Value);
                     cf.ConnSendMessage(msgPayloadStr);
                     // The state is set only after the send call returns, so the reply handler
                     // ignores anything that arrives before then.
@@ -536,13 +539,16 @@ namespace UniTerm
         {
             if (this.SequenceDataGridView.CurrentCell.ColumnIndex == 2)
             {
+                // The grid reuses its editing control, so the filter is attached only once.
+                e.Control.KeyPress -= new KeyPressEventHandler(EditingControl_KeyPress);
                 e.Control.KeyPress += new KeyPressEventHandler(EditingControl_KeyPress);
             }
         }
 
         /// <summary>
         /// Clicking a command cell sends only that row, and stops any running sequence first. The
-        /// reply check does not take part, because sequenceRunning stays false.
+        /// reply check does not take part, because sequenceRunning stays false, so no reply timer
+        /// runs either.
         /// </summary>
         private void SequenceDataGridView_CellContentClick(object sender, DataGridViewCellEventArgs e)
         {
@@ -555,12 +561,13 @@ namespace UniTerm
                 this.SequenceStop();
             }
             SequenceSend(RowIndex);
+            this.sequenceTimer.Stop();
         }
 
         /// <summary>
         /// The text appended is a literal backslash escape, which Unescaper.Unescape turns into CR
-        /// LF when the row is sent. When no whole rows are selected, the row of every selected cell
-        /// gets the suffix.
+        /// LF when the row is sent. When no whole rows are selected, each row with a selected cell
+        /// gets the suffix once.
         /// </summary>
         private void AddCRLFButton_Click(object sender, EventArgs e)
         {
@@ -580,6 +587,8 @@ namespace UniTerm
                 for (int ic = 0; ic < rowNumber; ic++)
                 {
                     rowIndex = this.SequenceDataGridView.SelectedCells[ic].RowIndex;
+                    if (Enumerable.Range(0, ic).Any(j => this.SequenceDataGridView.SelectedCells[j].RowIndex == rowIndex))
+                        continue;
                     cmdCell = this.SequenceDataGridView[0, rowIndex];
                     cmdCell.Value = cmdCell.Value + "\\r\\n";
                 }

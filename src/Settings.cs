@@ -54,13 +54,17 @@ namespace UniTerm
                 WMECmd = tmpi*2;
                 // Expects text like "9600,8N1": only the first two characters after the comma are
                 // inspected, and a missing comma or short frame throws.
+                DataBits = 8;
+                Parity = System.IO.Ports.Parity.None;
                 if (nparam[1][0] == '7')
                     DataBits = 7;
                 if (nparam[1][1] == 'E')
                 {
                      Parity = System.IO.Ports.Parity.Even;
+                     ParityChar = "E";
                      WMECmd++;
                 }
+                baudFrameStr = BaudRate + "," + DataBits + ParityChar + "1";
            }
 
             /// <summary>

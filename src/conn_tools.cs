@@ -357,10 +357,10 @@ namespace UniTerm
                     validResponse = "OK";
                     lastResponseReceived = "";
                     sequenceState = (int)TerminalForm.CmdState.started;
-                    cf.ConnSendMessage(line);
-                    // The received flag is cleared only after the send, so a reply that is still
-                    // arriving for the previous command can't complete the new step early.
+                    // The received flag is cleared before the send, so a quick reply handled on the
+                    // UI thread is taken as the answer to this step.
                     responseReceived = false;
+                    cf.ConnSendMessage(line);
                     System.Threading.Thread.Sleep(50);
                     return true;
                     }
@@ -941,7 +941,7 @@ namespace UniTerm
                                         // A line that ends with the current command text is
                                         // treated as the device's echo of the command and is not
                                         // logged.
-                                        if (string.Equals (cmdList[sequenceStep], Unescaper.Right(line, res.Length), StringComparison.OrdinalIgnoreCase))
+                                        if (string.Equals (cmdList[sequenceStep], Unescaper.Right(line, cmdList[sequenceStep].Length), StringComparison.OrdinalIgnoreCase))
                                             {
                                             }
                                         else

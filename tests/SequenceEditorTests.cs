@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using UniTerm;
 using Xunit;
@@ -24,6 +25,11 @@ public class SequenceEditorTests
         return Ui.Find<StatusStrip>(editor, "statusStrip1").Items[0].Text;
     }
 
+    static int Count(string text, string line)
+    {
+        return text.Split(new[] { line }, System.StringSplitOptions.None).Length - 1;
+    }
+
     [Fact]
     public void StartWhileOfflineConnectsAndRunsTheRowsToTheEnd()
     {
@@ -37,9 +43,19 @@ public class SequenceEditorTests
             Ui.Click(editor, "StartButton");
             Ui.WaitFor(() => Status(editor) == "Sequence finished successfully", 20000, "the end of the sequence");
             Assert.Contains("+CGDCONT: 1,\"IP\",\"seq.apn\"", Log(form));
+
+            // A click on a command cell after the run, with a row removed, sends that one row.
+            DataGridView grid = Ui.Find<DataGridView>(editor, "SequenceDataGridView");
+            grid.Rows.RemoveAt(2);
+            typeof(DataGridView).GetMethod("OnCellContentClick", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(grid, new object[] { new DataGridViewCellEventArgs(0, 0) });
+            Ui.WaitFor(() => Count(Log(form), "WM-E1 4.12") == 2, 10000, "the answer to the clicked row");
         }
     }
 
+    /// <summary>
+    /// The empty timeout, which a file saved from a blank cell holds, is the shortest wait.
+    /// </summary>
     [Fact]
     public void RowWhoseResponseNeverComesEndsInTimeout()
     {
@@ -47,7 +63,7 @@ public class SequenceEditorTests
         using (TerminalForm form = Terminal(2, address: "127.0.0.1", ipPort: "65132"))
         using (SequenceEditorForm editor = Editor(form,
             new[] { @"ATI\r", "OK", "3000" },
-            new[] { @"AT+CSQ\r", "+CSQ: 31,99", "1000" }))
+            new[] { @"AT+CSQ\r", "+CSQ: 31,99", "" }))
         {
             Connect(form);
             Ui.Click(editor, "StartButton");

@@ -27,5 +27,26 @@ public class SettingsTests
         Assert.Equal("0612345678", Settings.ModemPort.CallNumber);
         Assert.Equal("127.0.0.1", Settings.TCPIP.IPAddress);
         Assert.Equal("65001", Settings.TCPIP.PortNumber);
+
+        // A value emptied by hand keeps the setting as it was.
+        File.WriteAllText(ini, "[Port]\nPortName=/dev/ttyUSB9\nBaudRate=\n");
+        Settings.Read();
+        Assert.Equal("/dev/ttyUSB9", Settings.Port.PortName);
+        Assert.Equal(4800, Settings.Port.BaudRate);
+    }
+
+    /// <summary>
+    /// A frame written to the device becomes the shared serial frame, 8N1 after 7E1 too.
+    /// </summary>
+    [Fact]
+    public void FrameTextSetsTheSharedFrameAndItsText()
+    {
+        Assert.Equal("2400,7E1", new Settings.Port("2400,7E1").getBaudFrameStr());
+        Assert.Equal(7, Settings.Port.DataBits);
+        Settings.Port port = new Settings.Port("4800,8N1");
+        Assert.Equal("4800,8N1", port.getBaudFrameStr());
+        Assert.Equal(2, port.getWMECmd());
+        Assert.Equal(8, Settings.Port.DataBits);
+        Assert.Equal(System.IO.Ports.Parity.None, Settings.Port.Parity);
     }
 }

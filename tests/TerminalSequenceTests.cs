@@ -96,11 +96,14 @@ public class TerminalSequenceTests
             form.checkBoxGPRS.Checked = false;
             form.checkBoxChangePort.Checked = true;
             form.textBoxIPPortNumber.Text = "65433";
+            // RS485 is written without a baud change too.
+            form.listBoxRS485.SelectedIndex = 2;
             Ui.Click(form, "writeConfigButton");
             Ui.WaitFor(() => boxes.Texts.Contains(Finished), 60000, "the end of the configuration");
             Assert.Contains("[5]LPort=65433", Log(form));
             Assert.Contains("tcpport=65433", device.State);
             Assert.Contains("gprs=0", device.State);
+            Assert.Contains("rs485=4", device.State);
         }
     }
 }
