@@ -89,8 +89,9 @@ namespace UniTerm
         private XMODEM_FullDotNET tcpmodem;
         public BootloaderForm(TerminalForm ConnForm)
         {
-            InitializeComponent();
+            // Subscribed first, so the user can cancel the close before the port is released.
             this.FormClosing += new FormClosingEventHandler(BootloaderForm_FormClosing);
+            InitializeComponent();
             cf = ConnForm;
             this.Text = "Firmware update - " + cf.GetConnectionName();
 
@@ -481,8 +482,8 @@ namespace UniTerm
                 // is still read as a reply to the packet.
                 CurrentState = States.SenderPacketSent;
                 tcpip_write(CRCBytesToTransmit, CRCBytesToTransmit.Length);
-                // A timeout in WaitOne changes nothing, so the loop resends the same packet.
-                // Timeouts do not count toward MaxSenderRetries; only NAKs do.
+                // A NAK, any other byte or a timeout in WaitOne counts toward MaxSenderRetries, and
+                // the loop resends the same packet.
                 WaitOne();
                 CurrentState = States.SenderAlertForPossibleCancellation;
             }
@@ -495,7 +496,8 @@ namespace UniTerm
         /// <summary>
         /// Reads one reply byte, allowing up to 3 ReadBytes timeouts (about 15 s). It clears
         /// whatever else arrived and acts on the byte according to CurrentState. Bytes that do not
-        /// fit the state are ignored.
+        /// fit the state are ignored, except after a packet, where anything but ACK, or no byte
+        /// at all, is a retry.
         /// </summary>
         private void WaitOne()
         {
@@ -511,6 +513,7 @@ namespace UniTerm
                     {
                         System.Console.WriteLine("W1: 0");
                         SetText("W1 timeout");
+                        if (CurrentState == States.SenderPacketSent) _SenderConsecutiveRetryAttempts++;
                     }
                 }
                 else
@@ -553,7 +556,7 @@ namespace UniTerm
                                 _BlockNumToSend++;
                                 if (FWUpdateStatus < 2) FWUpdateStatus = 2;
                             }
-                            else if (req[0] == 0x15) // NAK
+                            else // NAK or a stray byte
                             {
                                 _SenderConsecutiveRetryAttempts++;
                                 System.Console.WriteLine("Packet {0} NAK {1}", _BlockNumToSend, _SenderConsecutiveRetryAttempts);
@@ -716,9 +719,8 @@ namespace UniTerm
                             DataPacketToSend = null;
 
                             // Progress shows bytes acknowledged so far, and the progress bar's
-                            // Maximum was set to the file size. In practice every packet fills
-                            // completely inside this loop, so CurrBlockSize is never above 0 when
-                            // the loop ends.
+                            // Maximum was set to the file size. A short last packet is still in
+                            // CurrBlockSize when the loop ends.
                             SendStatusChangedEventCallback(TotalBytesSent);
                         }
                         else if (!TerminateSend)
@@ -736,8 +738,9 @@ namespace UniTerm
                     if (CurrBlockSize > 0)
                     {
                         TransmitPacket();
-                        // The result of this last-packet send is not checked; EOT follows either
-                        // way.
+                        // A packet left unacknowledged, this last one or the one the loop gave up
+                        // on, ends the send without EOT.
+                        if (!PacketSuccessfullySent) Abort();
                         TotalBytesSent += CurrBlockSize;
                     }
 
@@ -746,7 +749,7 @@ namespace UniTerm
                     int retries = 0;
                     // EOT is sent up to MaxSenderRetries + 1 times, each followed by a single
                     // reply wait.
-                    while ((!EndOfFileAcknowledgementReceived) && (retries <= MaxSenderRetries))
+                    while ((!EndOfFileAcknowledgementReceived) && (retries <= MaxSenderRetries) && !TerminateSend)
                     {
                         tcpip_write(new byte[1] { EndOfFileByteToSend }, 1);
                         retries++;
@@ -786,8 +789,8 @@ namespace UniTerm
                 ReadExisting(); // clear buffer
                 StartBootloader(fwdata.Length); // initialize progress bar state
                 // AT#LOAD=0 switches the remote device into loader mode. Up to 8 lines that lack
-                // "OK", such as echoes, are skipped. A null (timeout) makes the loop retry without
-                // counting, and the "OK" reply starts the XMODEM send.
+                // "OK", such as echoes, are skipped. A null (timeout) or a ninth such line ends the
+                // task as failed, and the "OK" reply starts the XMODEM send.
                 tcpipWrite("AT#LOAD=0\r"); // send AT command
                 while(true)
                 {
@@ -804,7 +807,7 @@ namespace UniTerm
                             if (retryCount < 8) continue;
                         }
                         SetText("NO AT#LOAD answer:" + str);//timeout
-                        return;
+                        break;
                     }
                     else
                     {
@@ -864,8 +867,9 @@ namespace UniTerm
             }
             catch (Exception ex)
             {
-                SetText(ex.Message);
                 running = false;
+                // A window closed with OK to the abort question has no status bar left.
+                try { SetText(ex.Message); } catch (InvalidOperationException) { }
             }
         }
 
@@ -892,6 +896,8 @@ namespace UniTerm
                 modem.ReceiverTimeoutMillisec = 5000;
                 modem.SenderPacketRetryTimeoutMillisec = 5000;
                 modem.SendInactivityTimeoutMillisec = 15000;
+                // ReadTo below waits no longer than the sender waits for its receiver.
+                comPort.ReadTimeout = modem.SendInactivityTimeoutMillisec;
 
                 byte[] fwdata = System.IO.File.ReadAllBytes(textBox1.Text);
                 SetText("Wait for connect... " + cf.GetConnectionName());
@@ -963,8 +969,13 @@ namespace UniTerm
             }
             catch (Exception ex)
             {
-                SetText(ex.Message);
                 running = false;
+                // The terminal's port was closed above, so its connection ends too, as after a
+                // transfer.
+                if (comPort != null) comPort.Close();
+                cf.CloseConnection();
+                // A window closed with OK to the abort question has no status bar left.
+                try { SetText(ex.Message); } catch (InvalidOperationException) { }
             }
         }
 
@@ -1076,10 +1087,12 @@ namespace UniTerm
             }
         }
         /// <summary>
-        /// Designer-wired close handler that releases the port only when this form opened it.
+        /// Designer-wired close handler that releases the port only when this form opened it and
+        /// the close was not cancelled.
         /// </summary>
         private void BootloaderForm_FormClosing_1(object sender, FormClosingEventArgs e)
         {
+            if (e.Cancel) return;
             if (comPort != null)
             {
                 try

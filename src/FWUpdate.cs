@@ -365,8 +365,7 @@ namespace UniTerm
 
 
 			// Each pass sends header, data and checksum, then waits for exactly one response byte;
-			// a timeout with no byte also counts as a finished pass without raising the retry
-			// count.
+			// a NAK, any other byte or a timeout raises the retry count.
 			while (!PacketSuccessfullySent && _SenderConsecutiveRetryAttempts < MaxSenderRetries && !TerminateSend)
 			{
 				// Send header
@@ -408,8 +407,7 @@ namespace UniTerm
 			while (true)
 			{
 				// Each ReadBytes call waits up to about 5 s, so three empty reads give roughly 15
-				// s before a timeout is logged; the final break then leaves the caller's state
-				// unchanged.
+				// s before a timeout is logged; after a packet it counts as a retry.
 				input = ReadBytes(1);
 
 				if (input == null)
@@ -418,6 +416,7 @@ namespace UniTerm
 					if (rep < 3) continue;
 					System.Console.WriteLine("W1: 0");
 					SetText("W1 timeout");
+					if (CurrentState == States.SenderPacketSent) _SenderConsecutiveRetryAttempts++;
 				}
 				else
 				{
@@ -465,11 +464,11 @@ namespace UniTerm
 									FWUpdateStatus = 2;
 								}
 							}
-							else if (input[0] == 0x15) // ASCII for 'NAK'
+							else // ASCII for 'NAK', or a stray byte
 							{
 								// A NAK leaves PacketSuccessfullySent false, so TransmitPacket
-								// resends the same block until MaxSenderRetries consecutive NAKs
-								// are reached.
+								// resends the same block until MaxSenderRetries consecutive
+								// failures are reached.
 								_SenderConsecutiveRetryAttempts++;
 								System.Console.WriteLine("Packet {0} NAK {1}", _BlockNumToSend, _SenderConsecutiveRetryAttempts);
 							}
@@ -592,6 +591,9 @@ namespace UniTerm
 					if (bytesCopied > 0)
 					{
 						TransmitPacket();
+						// A packet left unacknowledged, this last one or the one the loop gave up
+						// on, ends the send without end-of-file.
+						if (!PacketSuccessfullySent) Abort();
 						bytesSent1 += bytesCopied;
 					}
 
@@ -601,7 +603,7 @@ namespace UniTerm
 					int rep = 0;
 					// The end-of-file byte is written at most MaxSenderRetries + 1 times (11 with
 					// the default of 10), with one wait per write.
-					while (!EndOfFileAcknowledgementReceived && !(rep > MaxSenderRetries))
+					while (!EndOfFileAcknowledgementReceived && !(rep > MaxSenderRetries) && !TerminateSend)
 					{
 						tcpip_write(new byte[1] { EndOfFileByteToSend }, 1);
 						rep++;
@@ -668,110 +670,121 @@ namespace UniTerm
 				return;
 			}
 
-			ns.Flush();
-
-			// Grab the file we want to send 
-			byte[] FWUpdateFileData = System.IO.File.ReadAllBytes(bcf.FWUPFileName);
-			ReadExisting();
-
-			FWUpdateFileLength = FWUpdateFileData.Length;
-			StartBootloader(FWUpdateFileData.Length);
-
-			FWUpdateStatus = 1;
-			// The device must answer OK to AT#LOAD=0 before the XMODEM transfer starts; up to 8
-			// non-OK lines are skipped.
-			tcpipWrite("AT#LOAD=0\r");
-			System.Threading.Thread.Sleep(10);
-			while (true)
+			try
 			{
-				System.Threading.Thread.Sleep(20);
-				retS = ReadLine();
+				ns.Flush();
 
-				// No line within about 5 s ends the task with a timeout.
-				if (retS == null)
-					break;
-
-				if (!retS.Contains("OK"))
-				{
-					if (retS != null)
-					{
-						rep++;
-						if (rep < 8) continue;
-					}
-					SetText("NO AT#LOAD answer:" + retS);
-					return;
-				}
-
-				// SEND FILE!!!
+				// Grab the file we want to send 
+				byte[] FWUpdateFileData = System.IO.File.ReadAllBytes(bcf.FWUPFileName);
 				ReadExisting();
 
-				SetText("Sending file, please wait...");
+				FWUpdateFileLength = FWUpdateFileData.Length;
+				StartBootloader(FWUpdateFileData.Length);
 
-				int totalBytesSent = Send(FWUpdateFileData);
-				System.Console.WriteLine("Send exit {0} FWU_STA {1}", totalBytesSent, FWUpdateStatus);
-
-				// The 2 s pause lets the device finish its report, which ReadAll logs when it
-				// contains "bytes received".
-				System.Threading.Thread.Sleep(2000);
-				ReadExisting();
-
-				if (FWUpdateStatus == 4)
+				FWUpdateStatus = 1;
+				// The device must answer OK to AT#LOAD=0 before the XMODEM transfer starts; up to 8
+				// non-OK lines are skipped.
+				tcpipWrite("AT#LOAD=0\r");
+				System.Threading.Thread.Sleep(10);
+				while (true)
 				{
+					System.Threading.Thread.Sleep(20);
+					retS = ReadLine();
 
-					// Time to restart the module
-					tcpipWrite("AT+R\r");
-					System.Console.WriteLine("Reboot remote device");
+					// No line within about 5 s ends the task with a timeout.
+					if (retS == null)
+						break;
 
-					rep = 0;
-					while (true)
+					if (!retS.Contains("OK"))
 					{
-						System.Threading.Thread.Sleep(20);
-						retS = ReadLine();
-
-						if (retS == null)
+						if (retS != null)
 						{
 							rep++;
-							if (rep < 4) continue;
-							SetText("NO AT+R answer");
+							if (rep < 8) continue;
 						}
-						else if (!retS.Contains("OK"))
+						SetText("NO AT#LOAD answer:" + retS);
+						break;
+					}
+
+					// SEND FILE!!!
+					ReadExisting();
+
+					SetText("Sending file, please wait...");
+
+					int totalBytesSent = Send(FWUpdateFileData);
+					System.Console.WriteLine("Send exit {0} FWU_STA {1}", totalBytesSent, FWUpdateStatus);
+
+					// The 2 s pause lets the device finish its report, which ReadAll logs when it
+					// contains "bytes received".
+					System.Threading.Thread.Sleep(2000);
+					ReadExisting();
+
+					if (FWUpdateStatus == 4)
+					{
+
+						// Time to restart the module
+						tcpipWrite("AT+R\r");
+						System.Console.WriteLine("Reboot remote device");
+
+						rep = 0;
+						while (true)
 						{
-							if (retS != null)
+							System.Threading.Thread.Sleep(20);
+							retS = ReadLine();
+
+							if (retS == null)
 							{
 								rep++;
 								if (rep < 4) continue;
+								SetText("NO AT+R answer");
 							}
-							SetText("NO AT+R answer:" + retS);
+							else if (!retS.Contains("OK"))
+							{
+								if (retS != null)
+								{
+									rep++;
+									if (rep < 4) continue;
+								}
+								SetText("NO AT+R answer:" + retS);
+							}
+							break;
 						}
-						break;
+						// Status 5 is set whether or not AT+R got an OK answer.
+						FWUpdateStatus = 5;
 					}
-					// Status 5 is set whether or not AT+R got an OK answer.
-					FWUpdateStatus = 5;
+
+
+
+					FinishTransfer();
+
+					if (FWUpdateStatus == 5)
+					{
+						SetText("Firmware update successful");
+
+						// The connection is only closed after a confirmed restart step; on failure it
+						// is left open.
+						bcf.CloseConnection();
+					}
+					else
+						FWUpdateStatus = 6; // failed: the batch stops waiting
+
+					return;
 				}
 
 
+				System.Console.WriteLine("TCP FW Update timeout");
 
-				FinishTransfer();
-
-				if (FWUpdateStatus == 5)
-				{
-					SetText("Firmware update successful");
-
-					// The connection is only closed after a confirmed restart step; on failure it
-					// is left open.
-					bcf.CloseConnection();
-				}
-
-				return;
+				StopTransfer("- timeout");
+				SetText("Firmware update failed");			
+				FWUpdateStatus = 6;
 			}
-
-
-			System.Console.WriteLine("TCP FW Update timeout");
-
-			StopTransfer("- timeout");
-			SetText("Firmware update failed");			
-
-
+			catch (Exception ex)
+			{
+				// A firmware file that is missing or locked ends here, as the serial task does.
+				SetText(ex.Message);
+				running = false;
+				FWUpdateStatus = 6;
+			}
 		}
 
 		void bootloaderTask()
@@ -796,6 +809,8 @@ namespace UniTerm
 				modem.ReceiverTimeoutMillisec = 5000;
 				modem.SenderPacketRetryTimeoutMillisec = 5000;
 				modem.SendInactivityTimeoutMillisec = 15000;
+				// ReadTo below waits no longer than the sender waits for its receiver.
+				comPort.ReadTimeout = modem.SendInactivityTimeoutMillisec;
 
 				// Grab the file we want to send 
 				byte[] FWUpdateFileData = System.IO.File.ReadAllBytes(bcf.FWUPFileName);
@@ -883,6 +898,7 @@ namespace UniTerm
 				SetText(ex.Message);
 				running = false;
 				FWUpdateStatus = 6;
+				if (comPort != null) comPort.Close();
 			}
 
 			// Only a run without an exception that reached EndOfFile is promoted to status 5.

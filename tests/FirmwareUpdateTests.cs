@@ -34,16 +34,17 @@ public class FirmwareUpdateTests
 
     /// <summary>
     /// Connects the main window, uploads the file in the firmware update window and waits for
-    /// the given end line in the main window's log.
+    /// the given end line in the main window's log, then for the window's Upload button.
     /// </summary>
-    static void Upload(TerminalForm form, string path, string end)
+    static void Upload(TerminalForm form, string path, string end, int timeoutMs = 60000)
     {
         Connect(form);
         Ui.Menu(form, "firmwareUpdateToolStripMenuItem");
         Form bootloader = Application.OpenForms.OfType<BootloaderForm>().Single();
         Ui.Find<TextBox>(bootloader, "textBox1").Text = path;
         Ui.Click(bootloader, "button2");
-        Ui.WaitFor(() => Log(form).Contains(end), 60000, "the end of the upload");
+        Ui.WaitFor(() => Log(form).Contains(end), timeoutMs, "the end of the upload");
+        Ui.WaitFor(() => Ui.Find<Button>(bootloader, "button2").Text == "Upload", 10000, "the end of the task");
         bootloader.Close();
     }
 
@@ -61,16 +62,50 @@ public class FirmwareUpdateTests
         }
     }
 
+    /// <summary>
+    /// Block 3 is answered with a stray byte each time, or not at all: the upload gives up after
+    /// the retries, sends no end of file and restarts nothing.
+    /// </summary>
+    [Theory]
+    [InlineData("--fail-block", 65123)]
+    [InlineData("--mute-block", 65124)]
+    public void UploadWhoseBlockIsNeverAcknowledgedEndsWithoutRestart(string option, int port)
+    {
+        byte[] image;
+        string path = FirmwareFile(out image);
+        using (StandIn device = new StandIn(port, option, "3"))
+        using (TerminalForm form = Terminal(2, address: "127.0.0.1", ipPort: port.ToString()))
+        {
+            Upload(form, path, "TooManyRetries in XM", 240000);
+            Assert.DoesNotContain("Firmware update successful", Log(form));
+            Assert.False(File.Exists(Path.Combine(device.Folder, "firmware.bin")));
+        }
+    }
+
+    /// <summary>
+    /// Closing the window during the transfer asks first; Cancel (what closing the box gives)
+    /// lets the transfer go on.
+    /// </summary>
     [Fact]
     public void UploadOverDirectLineDeliversTheFile()
     {
         byte[] image;
         string path = FirmwareFile(out image);
         using (StandIn device = StandIn.WithLines(65122))
+        using (Dialogs boxes = new Dialogs())
         using (TerminalForm form = Terminal(0, port: StandIn.DirectLine))
         {
-            Upload(form, path, "Update Finished");
+            Connect(form);
+            Ui.Menu(form, "firmwareUpdateToolStripMenuItem");
+            Form bootloader = Application.OpenForms.OfType<BootloaderForm>().Single();
+            Ui.Find<TextBox>(bootloader, "textBox1").Text = path;
+            Ui.Click(bootloader, "button2");
+            Ui.WaitFor(() => Log(form).Contains("Sending file"), 20000, "the transfer");
+            bootloader.Close();
+            Assert.Contains("Do you really want to abort running process?", boxes.Texts);
+            Ui.WaitFor(() => Log(form).Contains("Update Finished"), 60000, "the end of the upload");
             AssertReceived(image, Path.Combine(device.Folder, "firmware.bin"));
+            bootloader.Close();
         }
     }
 }
