@@ -510,6 +510,9 @@ namespace UniTerm
                                                     case 7:
                                                         if (cf.cfgSerial)
                                                         {
+                                                            // An RS485 value without a baud turns the
+                                                            // serial step on too: only RS485 is sent.
+                                                            if (cf.ExtBaud == "") { sequenceStep++; continue; }
                                                             string cfgBaud = cf.ExtBaud;
                                                             string cfgFraming = cf.ExtFraming;
                                                             // The framing suffix is added to the baud text
@@ -1834,6 +1837,8 @@ namespace UniTerm
         /// </summary>
         public void logFile_writeLine(string stringOut)
         {
+            // The UI thread and the batch thread log too, so the file is opened by one at a time.
+            lock (logFileLock)
             if (bcfLogFileName != "")
             {
                 Stream LogFileStream = File.Open(bcfLogFileName, FileMode.Append, FileAccess.Write, FileShare.Read);
@@ -1922,6 +1927,7 @@ namespace UniTerm
         private bool RS485Mode_Checked = false;
 
         private string RS485_Text = "2";
+        private readonly object logFileLock = new object();
 
         private bool cmdVerbose = false;
 
@@ -1985,8 +1991,15 @@ namespace UniTerm
 
         public void WriteCallback(IAsyncResult result)
         {
-            NetworkStream ns = TcpConn.GetStream();
-            ns.EndWrite(result);
+            // Stop or CloseConnection may have closed the client while the write was pending.
+            try
+            {
+                NetworkStream ns = TcpConn.GetStream();
+                ns.EndWrite(result);
+            }
+            catch (Exception)
+            {
+            }
         }
 
         /// <summary>
@@ -2542,6 +2555,8 @@ namespace UniTerm
                 GPRS_Checked = false;
                 cfgRS485 = "0";
                 RS485Mode_Checked = false;
+                ExtBaud = ExtFraming = "";
+                RS485_Text = "2";
                 foreach (string line in cfg)
                 {
                     if (myEquals("AT+G", line))
@@ -2786,8 +2801,12 @@ namespace UniTerm
             int lineStep = dataGridView1.RowCount - 1;
             int done = 0;
             bool validationError = false;
-            dataGridView1.MultiSelect = false;
-            dataGridView1.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
+            // The grid belongs to the UI thread, so this thread changes it through Invoke.
+            this.Invoke((MethodInvoker)delegate
+            {
+                dataGridView1.MultiSelect = false;
+                dataGridView1.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
+            });
             buttonStateChange(startBatchConfigButton, false);
 
             for (int line = 0; line < lineStep; line++)
@@ -2863,7 +2882,7 @@ namespace UniTerm
                             {
                                 // GPRS enabled with an empty APN is a validation error for the
                                 // row.
-                                if (((bool)row.Cells["GPRSON"].Value == true) && (((string)row.Cells["NewAPN"].Value == null ||
+                                if ((Convert.ToString(row.Cells["GPRSON"].Value) == "True") && (((string)row.Cells["NewAPN"].Value == null ||
                                     ((string)row.Cells["NewAPN"].Value).Length == 0)))
                                 {
                                     LogAddCR("ERROR if GPRS enabled then APN name required!", Color.Red);
@@ -3075,7 +3094,7 @@ namespace UniTerm
                                                 LogAddCR("TCP " + (bcfFWUPMode ? "firmware update" : "configuration") + " skipped, no IP Address", Color.Black);
 
                                             // TCP failed, so the same device is tried over CSD.
-                                            if (configureCSD(FullPhoneNumber))
+                                            if (phoneNumberValid && configureCSD(FullPhoneNumber))
                                             {
                                                 LogAddCR("CSD " + (bcfFWUPMode ? "firmware update" : "configuration") + " successful", Color.Black);
                                                 statusText = (bcfFWUPMode ? "firmware update" : "configuration") + " OK (CSD)";
@@ -3138,7 +3157,7 @@ namespace UniTerm
 
                                             IPAddressError = false;
                                             // CSD failed, so the same device is tried over TCP.
-                                            if (configureTCP(ipAddress, ipPort))
+                                            if (ipAddressValid && configureTCP(ipAddress, ipPort))
                                             {
                                                 LogAddCR("TCP " + (bcfFWUPMode ? "firmware update" : "configuration") + " successful", Color.Black);
                                                 statusText = (bcfFWUPMode ? "firmware update" : "configuration") + " OK (IP)";
@@ -3228,9 +3247,11 @@ namespace UniTerm
                 // handles just the rows left selected.
                 if (statusText != null)
                 {
-                    row.Cells["colResult"].Value = statusText;
-                    row.Cells["colSelect"].Value = false;
-
+                    this.Invoke((MethodInvoker)delegate
+                    {
+                        row.Cells["colResult"].Value = statusText;
+                        row.Cells["colSelect"].Value = false;
+                    });
                 }
                 done++;
                 if (cancelConnectionFlag)
@@ -3651,7 +3672,11 @@ namespace UniTerm
                         return false;
                     }
                     else
-                    if (IPAddressError) return false;
+                    if (IPAddressError)
+                    {
+                        TcpConn.Close();
+                        return false;
+                    }
 
 
                     Thread.Sleep(1000);
@@ -3969,7 +3994,7 @@ namespace UniTerm
 
         /// <summary>
         /// Starts the upload for the current link and waits until FWUpdate reports status 5 or
-        /// higher. The result is always true once the wait ends.
+        /// higher. The result is true for status 5, the one success.
         /// </summary>
         private bool doFWUpdate()
         {
@@ -3995,10 +4020,11 @@ namespace UniTerm
             }
 
             LogAddCR("FW update finished: " + bcfFWUpdate.FWUpdateStatus, Color.Black);
+            bool updated = bcfFWUpdate.FWUpdateStatus == 5;
             bcfFWUpdate.FWUpdateStatus = 0;
             bcfFWUpdate = null;
 
-            return true;
+            return updated;
         }
 
         delegate void SetFocusOnRowThreadSafe(DataGridViewRow r);

@@ -19,10 +19,13 @@ public class BatchConfigTests
     }
 
     /// <summary>
-    /// A batch window opened from the main window's menu item.
+    /// A batch window opened from the main window's menu item. Its batch runs on a thread of its
+    /// own, so a control of the window touched from there fails, as it does on Windows under a
+    /// debugger.
     /// </summary>
     internal static BatchConfigForm Batch(TerminalForm form, string menuItem)
     {
+        Control.CheckForIllegalCrossThreadCalls = true;
         Ui.Menu(form, menuItem);
         return Application.OpenForms.OfType<BatchConfigForm>().Single();
     }
@@ -110,31 +113,42 @@ public class BatchConfigTests
         }
     }
 
+    /// <summary>
+    /// The third row sets an RS485 mode alone: it gets that mode and not the serial code of the
+    /// row before.
+    /// </summary>
     [Fact]
     public void TypedRowAndRs485DisableAreConfiguredPerDevice()
     {
         string list = TempFile("devices.csv", ListHeader, "dev1;;127.0.0.1;65161;;;;;;9600;8,N,1;Disable;;");
         using (StandIn dev1 = new StandIn(65161))
         using (StandIn dev2 = new StandIn(65162))
+        using (StandIn dev3 = new StandIn(65164))
         using (Dialogs dialogs = new Dialogs(list))
         using (TerminalForm form = Terminal(2))
         using (BatchConfigForm batch = Batch(form, "batchConfigurationToolStripMenuItem"))
         {
             Ui.Click(batch, "loadButton");
             Ui.WaitFor(() => Grid(batch).RowCount == 2, 10000, "the list");
-            DataGridViewRow typed = Grid(batch).Rows[Grid(batch).Rows.Add()];
-            typed.Cells["colSelect"].Value = true;
-            typed.Cells["colDeviceName"].Value = "dev2";
-            typed.Cells["colIpAddress"].Value = "127.0.0.1";
-            typed.Cells["colIpPort"].Value = "65162";
-            typed.Cells["NewBaudrate"].Value = "4800";
-            typed.Cells["NewFormat"].Value = "8,N,1";
-            RunBatch(batch, 120000);
-            Assert.Equal("configuration OK (IP)", Cell(batch, 0, "colResult"));
-            Assert.Equal("configuration OK (IP)", Cell(batch, 1, "colResult"));
+            foreach (string[] cells in new[] { new[] { "dev2", "65162", "NewBaudrate", "4800", "NewFormat", "8,N,1" },
+                new[] { "dev3", "65164", "NewRS485Mode", "4-Wire" } })
+            {
+                DataGridViewRow typed = Grid(batch).Rows[Grid(batch).Rows.Add()];
+                typed.Cells["colSelect"].Value = true;
+                typed.Cells["colDeviceName"].Value = cells[0];
+                typed.Cells["colIpAddress"].Value = "127.0.0.1";
+                typed.Cells["colIpPort"].Value = cells[1];
+                for (int i = 2; i < cells.Length; i += 2)
+                    typed.Cells[cells[i]].Value = cells[i + 1];
+            }
+            RunBatch(batch, 180000);
+            for (int row = 0; row < 3; row++)
+                Assert.Equal("configuration OK (IP)", Cell(batch, row, "colResult"));
             Assert.Contains("rs485=0", dev1.State);
             foreach (string value in new[] { "serialcode=2", "rs485=65535", "tcpport=65162" })
                 Assert.Contains(value, dev2.State);
+            foreach (string value in new[] { "serialcode=0", "rs485=4" })
+                Assert.Contains(value, dev3.State);
         }
     }
 

@@ -59,6 +59,8 @@ public class BatchFirmwareTests
         {
             string log = UpdateBatch(device, firmware, option == null, out result);
             Assert.Contains("FW update finished: 6", log);
+            Assert.Contains("TCP firmware update failed", log);
+            Assert.Equal("", result);
             Assert.False(File.Exists(Path.Combine(device.Folder, "firmware.bin")));
         }
     }
