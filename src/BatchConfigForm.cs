@@ -70,7 +70,7 @@ namespace UniTerm
         /// 1 selects the serial modem (CSD) and 2 selects TCP/IP. configureCSD and configureTCP
         /// overwrite it for each attempt. The sequences also test for 0.
         /// </summary>
-        int ConnType = 1; // Serial port
+        int ConnType = (int)TerminalForm.CONN_TYPE.CONN_SER_BOOT; // Serial port
         Thread batchThread = null;
 
         bool IPFirst = true;
@@ -139,7 +139,7 @@ namespace UniTerm
             {
                 // 2 (Started) and 3 (Responded) count as running. Aborted (6) and timed out (8) do
                 // not, so the batch thread's wait loop ends.
-                return (sequenceState == 2 || sequenceState == 3);
+                return (sequenceState == (int)TerminalForm.CmdState.started || sequenceState == 3);
             }
 
             /// <summary>
@@ -173,7 +173,7 @@ namespace UniTerm
                         cmdTimeout = stepTimeout;
                         // Step 11 is the final restart command. On connection type 0 the reply can
                         // take up to 15 s.
-                        if (sequenceStep == 11 && cf.ConnType == 0)
+                        if (sequenceStep == 11 && cf.ConnType == (int)TerminalForm.CONN_TYPE.CONN_USB)
                         {
                             cmdTimeout = 15000; // extended timeout for reboot
                             System.Console.WriteLine("Extended timeout for reboot: " + cmdTimeout);
@@ -187,7 +187,7 @@ namespace UniTerm
                         // Cleared before sending, so leftover text from the previous reply is not
                         // parsed as the answer to this command.
                         lastResponseReceived = "";
-                        sequenceState = 2;
+                        sequenceState = (int)TerminalForm.CmdState.started;
                         cf.ConnSendMessage(cmd);
                         // Reset after the write, so the first OK or ERROR that arrives counts for
                         // this step exactly once.
@@ -319,7 +319,7 @@ namespace UniTerm
                     Thread.Sleep(1);
                     // Data is only interpreted while a command is outstanding. Text arriving
                     // between steps is logged but dropped.
-                    if (sequenceState == 2)
+                    if (sequenceState == (int)TerminalForm.CmdState.started)
                     {
                         string successFlag = "OK";
                         // LF is removed and CR alone is used as the line terminator below.
@@ -461,7 +461,7 @@ namespace UniTerm
                                                         }
                                                         break;
                                                     case 11:
-                                                        if (cf.ConnType != 0)
+                                                        if (cf.ConnType != (int)TerminalForm.CONN_TYPE.CONN_USB)
                                                         {
                                                             // The restart command may get no OK over CSD or TCP,
                                                             // so falseOKTimer supplies one.
@@ -685,7 +685,7 @@ namespace UniTerm
                         if (connectionTimeout.Enabled)
                         {
                             connectionTimeout.Enabled = false;
-                            if (sequenceState == 10)
+                            if (sequenceState == (int)TerminalForm.CmdState.connecting)
                             {
                                 startSequence();
                             }
@@ -704,11 +704,11 @@ namespace UniTerm
                         {
                             if (cmdList != null)
                             {
-                                sequenceState = 1;
+                                sequenceState = (int)TerminalForm.CmdState.loaded;
                             }
                             else
                             {
-                                sequenceState = 0;
+                                sequenceState = (int)TerminalForm.CmdState.idle;
                             }
                         }
                     }
@@ -764,7 +764,7 @@ namespace UniTerm
             /// </summary>
             private void sequenceTimer_Elapsed(object sender, ElapsedEventArgs e)
             {
-                sequenceState = 8;
+                sequenceState = (int)TerminalForm.CmdState.timed_out;
                 cf.StatusUpdate("timeout " + sequenceStep + " reading: " + 
                     lastResponseReceived.Replace("\r","<CR>").Replace("\n","<LF>"));
                 stopSequence();
@@ -801,13 +801,13 @@ namespace UniTerm
                         // Step timeout per link: 5 s on 0, 10 s on CSD and 15 s on TCP.
                         switch (cf.ConnType)
                         {
-                            case 0: // LPT
+                            case (int)TerminalForm.CONN_TYPE.CONN_USB:
                                 stepTimeout = 5000;
                                 break;
-                            case 1: // CSD
+                            case (int)TerminalForm.CONN_TYPE.CONN_SER_BOOT: // CSD
                                 stepTimeout = 10000;
                                 break;
-                            case 2: // TCP/IP
+                            case (int)TerminalForm.CONN_TYPE.CONN_GPRS: // TCP/IP
                                 stepTimeout = 15000;
                                 break;
                         }
@@ -815,7 +815,7 @@ namespace UniTerm
                         cf.modem_SendStatusConfigEvent(this, cmdList.Length);
                         cf.StatusUpdate("Configuring device");
                         sequenceStep = 0;
-                        sequenceState = 0;
+                        sequenceState = (int)TerminalForm.CmdState.idle;
                         subStep = 0;
                         lastResponseReceived = "";
                         Thread.Sleep(10);
@@ -839,7 +839,7 @@ namespace UniTerm
                 // enableUserActions.
                 if (isRunning())
                 {
-                    sequenceState = 6;
+                    sequenceState = (int)TerminalForm.CmdState.terminating;
                     sequenceTimer.Enabled = false;
                 }
                 ReadStatusEnd("");
@@ -892,7 +892,7 @@ namespace UniTerm
             /// <returns>If the sequence is running</returns>
             public bool isRunning()
             {
-                return (sequenceState == 2 || 
+                return (sequenceState == (int)TerminalForm.CmdState.started || 
                     sequenceState == 3);
             }
 
@@ -928,7 +928,7 @@ namespace UniTerm
                         sequenceTimer.Start();
                         validResponse = "OK";
                         lastResponseReceived = "";
-                        sequenceState = 2;
+                        sequenceState = (int)TerminalForm.CmdState.started;
                         cf.ConnSendMessage(cmd);
                         responseReceived = false;
                         Thread.Sleep(50);
@@ -1018,7 +1018,7 @@ namespace UniTerm
                     if (cmdDebug) cf.LogAdd("RX[" + recvMsg.Length + "]:" + recvMsg.Replace("\r", "<CR>").Replace("\n", "<LF>"), Color.Green, false);
 
                     Thread.Sleep(1);
-                    if (sequenceState == 2)
+                    if (sequenceState == (int)TerminalForm.CmdState.started)
                     {
                         string successFlag = "OK";
                         lastResponseReceived += recvMsg.Replace("\n", "");
@@ -1168,7 +1168,7 @@ namespace UniTerm
                                         // ends ATI skips AT+CPIN? as well.
                                         case 0: // Version
                                             cf.LogAdd("Version:    \t" + firstLine, Color.Black, true);
-                                            if (cf.ConnType != 0)
+                                            if (cf.ConnType != (int)TerminalForm.CONN_TYPE.CONN_USB)
                                             {
                                                 cf.LogAdd("SIM_STATUS: \tREADY", Color.Black, true);
                                                 sequenceStep++; // Skip SIM_STATUS step
@@ -1494,7 +1494,7 @@ namespace UniTerm
                         if (connectionTimeout.Enabled)
                         {
                             connectionTimeout.Enabled = false;
-                            if (sequenceState == 10)
+                            if (sequenceState == (int)TerminalForm.CmdState.connecting)
                             {
                                 startSequence();
                             }
@@ -1511,11 +1511,11 @@ namespace UniTerm
                         {
                             if (cmdList != null)
                             {
-                                sequenceState = 1;
+                                sequenceState = (int)TerminalForm.CmdState.loaded;
                             }
                             else
                             {
-                                sequenceState = 0;
+                                sequenceState = (int)TerminalForm.CmdState.idle;
                             }
                         }
                     }
@@ -1562,7 +1562,7 @@ namespace UniTerm
 
             private void sequenceTimer_Elapsed(object sender, ElapsedEventArgs e)
             {
-                sequenceState = 8;
+                sequenceState = (int)TerminalForm.CmdState.timed_out;
                 cf.StatusUpdate("timeout " + sequenceStep + " reading: " + 
                     lastResponseReceived.Replace("\r","<CR>").Replace("\n","<LF>"));
                 stopSequence();
@@ -1613,7 +1613,7 @@ namespace UniTerm
                 if (!isRunning())
                 {
                     cmdList = list;
-                    sequenceState = 1;
+                    sequenceState = (int)TerminalForm.CmdState.loaded;
                     sequenceCount = list.Length;
                 }
             }
@@ -1628,13 +1628,13 @@ namespace UniTerm
                         // Per-step timeouts: 5 s on connection type 0, 15 s on CSD and TCP.
                         switch (cf.ConnType)
                         {
-                            case 0: // LPT
+                            case (int)TerminalForm.CONN_TYPE.CONN_USB:
                                 stepTimeout = 5000;
                                 break;
-                            case 1: // CSD
+                            case (int)TerminalForm.CONN_TYPE.CONN_SER_BOOT: // CSD
                                 stepTimeout = 15000;
                                 break;
-                            case 2: // TCP/IP
+                            case (int)TerminalForm.CONN_TYPE.CONN_GPRS: // TCP/IP
                                 stepTimeout = 15000;
                                 break;
                         }
@@ -1664,7 +1664,7 @@ namespace UniTerm
             {
                 if (isRunning())
                 {
-                    sequenceState = 6;
+                    sequenceState = (int)TerminalForm.CmdState.terminating;
                     sequenceTimer.Enabled = false;
                 }
                 if (stepTimer.Enabled)
@@ -1961,10 +1961,10 @@ namespace UniTerm
             {
                 switch (BatchConfigForm.cf.ConnType)
                 {
-                    case 1:
+                    case (int)TerminalForm.CONN_TYPE.CONN_SER_BOOT:
                         ModemConn.Write(Message);
                         break;
-                    case 2:
+                    case (int)TerminalForm.CONN_TYPE.CONN_GPRS:
                         byte[] message = TcpEncoding.GetBytes(Message);
                         NetworkStream ns2 = TcpConn.GetStream();
                         // TCP writes are asynchronous. WriteCallback completes them on a pool
@@ -2063,7 +2063,7 @@ namespace UniTerm
         /// </summary>
         private void FeedConnectionStatus(string s)
         {
-            if (ConnType == 1) // CSD modem specific code
+            if (ConnType == (int)TerminalForm.CONN_TYPE.CONN_SER_BOOT) // CSD modem specific code
             {
                 if (GetConnectionState() == TerminalForm.ConnectionState.Disconnecting)
                 {
@@ -2151,14 +2151,14 @@ namespace UniTerm
             {
                 switch (ConnType)
                 {
-                    case 1:
+                    case (int)TerminalForm.CONN_TYPE.CONN_SER_BOOT:
                         ModemConn.Close();
                         if (!ModemConn.IsOpen)
                         {
                             ConnectionStateChangedEventCallback(TerminalForm.ConnectionState.Offline);
                         }
                         break;
-                    case 2:
+                    case (int)TerminalForm.CONN_TYPE.CONN_GPRS:
                         TcpConn.Close();
                         ConnectionStateChangedEventCallback(TerminalForm.ConnectionState.Offline);
                         break;
@@ -2237,10 +2237,10 @@ namespace UniTerm
                             {
                                 switch (ConnType)
                                 {
-                                    case 1: // CSD
+                                    case (int)TerminalForm.CONN_TYPE.CONN_SER_BOOT: // CSD
                                         startReadTimer.Interval = 5000;
                                         break;
-                                    case 2: // TCP
+                                    case (int)TerminalForm.CONN_TYPE.CONN_GPRS: // TCP
                                         startReadTimer.Interval = 10000;
                                         break;
                                 }
@@ -3481,7 +3481,7 @@ namespace UniTerm
             TerminalForm.ConnectionState state = TerminalForm.ConnectionState.Offline;
             switch (ConnType)
             {
-                case 1:
+                case (int)TerminalForm.CONN_TYPE.CONN_SER_BOOT:
                     if (ModemConn != null)
                     {
                         if (ModemConn.IsOpen)
@@ -3490,7 +3490,7 @@ namespace UniTerm
                         }
                     }
                     break;
-                case 2:
+                case (int)TerminalForm.CONN_TYPE.CONN_GPRS:
                     if (TcpConn != null)
                     {
                         if (TcpConn.Connected)
@@ -3643,7 +3643,7 @@ namespace UniTerm
             {
                 if (ipAddress.Length == 0) return false;
                 LogAddCR("Device IP connection " + ipAddress + ":" + ipPort, Color.Black);
-                ConnType = 2; // TCP/IP connection
+                ConnType = (int)TerminalForm.CONN_TYPE.CONN_GPRS; // TCP/IP connection
 
                 IpAddress = ipAddress;
                 TcpPort = ipPort;
@@ -3761,7 +3761,7 @@ namespace UniTerm
         {
             signalStrengthUpdate(0);
 
-            if (ConnType == 1)
+            if (ConnType == (int)TerminalForm.CONN_TYPE.CONN_SER_BOOT)
             {
                 startedOperation = 6; //disconnect
                 string cmd;
@@ -3829,7 +3829,7 @@ namespace UniTerm
 
             LogAddCR("CSD <" + phoneNumber + "> " + (bcfFWUPMode ? "FWUP" : "CNF"), Color.Black);
             ModemDialNumber = phoneNumber;
-            ConnType = 1;
+            ConnType = (int)TerminalForm.CONN_TYPE.CONN_SER_BOOT;
             int i = 0;
             int timeout = 600;// x 100ms
             try
@@ -4006,10 +4006,10 @@ namespace UniTerm
             modem_SendStatusChangedEvent(this, 0);
             switch (cf.ConnType)
             {
-                case 1:
+                case (int)TerminalForm.CONN_TYPE.CONN_SER_BOOT:
                     bcfFWUpdate.serial_upload();
                     break;
-                case 2:
+                case (int)TerminalForm.CONN_TYPE.CONN_GPRS:
                     bcfFWUpdate.tcpip_upload();
                     break;
             }
@@ -4240,7 +4240,7 @@ namespace UniTerm
                 }
                 try
                 {
-                    if (ConnType == 1)
+                    if (ConnType == (int)TerminalForm.CONN_TYPE.CONN_SER_BOOT)
                     {
                         // The port is reopened if needed, so the hang-up commands can reach the
                         // modem.
@@ -4270,7 +4270,7 @@ namespace UniTerm
                 }
                 stopTimers();
                 Thread.Sleep(10000);
-                if (ConnType == 1)
+                if (ConnType == (int)TerminalForm.CONN_TYPE.CONN_SER_BOOT)
                 {
                     try
                     {

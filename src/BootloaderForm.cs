@@ -228,13 +228,13 @@ namespace UniTerm
             {
                 // Types 0 and 1 are both serial. Type 1 is the link that needs the "+++" / ATH
                 // hang-up after the reboot in bootloaderTask.
-                case 0:
+                case (int)TerminalForm.CONN_TYPE.CONN_USB:
                     serial_upload();
                     break;
-                case 1:
+                case (int)TerminalForm.CONN_TYPE.CONN_SER_BOOT:
                     serial_upload();
                     break;
-                case 2:
+                case (int)TerminalForm.CONN_TYPE.CONN_GPRS:
                     tcpip_upload();
                     break;
                 default:
@@ -877,7 +877,7 @@ namespace UniTerm
         {
             try
             {
-                if (cf.ConnType == 0)
+                if (cf.ConnType == (int)TerminalForm.CONN_TYPE.CONN_USB)
                 {
                     // The terminal's own port object is closed and a fresh port is opened at 9600
                     // 8N1 for the transfer. For type 1 the port name is saved first because the
@@ -885,7 +885,7 @@ namespace UniTerm
                     cf.SerialConn.Close();
                     comPort = new SerialPort(cf.ComPort, 9600, Parity.None, 8, StopBits.One);
                 }
-                else if (cf.ConnType == 1)
+                else if (cf.ConnType == (int)TerminalForm.CONN_TYPE.CONN_SER_BOOT)
                 {
                     string bkpPort = cf.SerialConn.PortName;
                     cf.SerialConn.Close();
@@ -929,12 +929,12 @@ namespace UniTerm
                     comPort.DiscardInBuffer();
                     comPort.Write("AT+R\r");
                     
-                    if(cf.ConnType == 0)
+                    if(cf.ConnType == (int)TerminalForm.CONN_TYPE.CONN_USB)
                     {
                         comPort.ReadTo("OK");
                         Thread.Sleep(100);
                         comPort.DiscardInBuffer();
-                    }else if(cf.ConnType == 1)
+                    }else if(cf.ConnType == (int)TerminalForm.CONN_TYPE.CONN_SER_BOOT)
                     {                      
                         // On this link the modem is escaped to command mode with "+++", surrounded
                         // by guard pauses, then hung up with ATH. Each command is sent twice in

@@ -86,7 +86,7 @@ namespace UniTerm
 
 		public bool isRunning() 
 		{
-			return ((sequenceState == 2) || (sequenceState == 3));
+			return ((sequenceState == (int)TerminalForm.CmdState.started) || (sequenceState == 3));
 		}
 
         public void onStop()
@@ -107,13 +107,13 @@ namespace UniTerm
 					// Network connections get longer reply timeouts than serial. A ConnType
 					// outside 0 to 2 keeps the timeout from the previous run.
 					switch (cf.ConnType) {
-					case 0: stepTimeout = 5000; break;
-					case 1: stepTimeout = 10000; break;
-					case 2: stepTimeout = 15000; break;
+					case (int)TerminalForm.CONN_TYPE.CONN_USB: stepTimeout = 5000; break;
+					case (int)TerminalForm.CONN_TYPE.CONN_SER_BOOT: stepTimeout = 10000; break;
+					case (int)TerminalForm.CONN_TYPE.CONN_GPRS: stepTimeout = 15000; break;
 					}
 
 					cf.StatusUpdate("Configuring device");
-					sequenceStep = 0; sequenceState = 0; subStep = 0;
+					sequenceStep = 0; sequenceState = (int)TerminalForm.CmdState.idle; subStep = 0;
 					lastResponseReceived = "";
 					Thread.Sleep(10);
 					SequenceSend(sequenceStep);
@@ -130,7 +130,7 @@ namespace UniTerm
 		{
 			if (isRunning())
 			{
-				sequenceState = 6;
+				sequenceState = (int)TerminalForm.CmdState.terminating;
 				sequenceTimer.Enabled = false;
 			} // sequence is running, so idle the state
 			ReadStatusEnd("");
@@ -154,7 +154,7 @@ namespace UniTerm
 				tmo = stepTimeout;
 				// The reboot step on serial gets 15000 ms. This checks sequenceStep, not sn, and
 				// the two are the same only when the call comes from the step timer.
-				if (sequenceStep == 11 && cf.ConnType == 0) { // reboot command
+				if (sequenceStep == 11 && cf.ConnType == (int)TerminalForm.CONN_TYPE.CONN_USB) { // reboot command
 					tmo = 15000;
 					Console.WriteLine("Extended timeout for reboot: " + tmo);
 				}
@@ -167,7 +167,7 @@ namespace UniTerm
 
 				validResponse = "OK";				
 				lastResponseReceived = "";
-				sequenceState = 2;
+				sequenceState = (int)TerminalForm.CmdState.started;
 
 				// The flag is cleared before the send, so a quick reply handled on the UI thread
 				// is taken as the answer to this step.
@@ -235,7 +235,7 @@ namespace UniTerm
 		Thread.Sleep(1);
 
 		// Text that arrives while no command is pending is logged but not buffered.
-		if (sequenceState != 2) return; // No active sequence
+		if (sequenceState != (int)TerminalForm.CmdState.started) return; // No active sequence
 
 // Processing valid response state
 		string validResponseLocal = "OK";
@@ -385,7 +385,7 @@ namespace UniTerm
 								// On serial the speed command is sent directly, and then the local
 								// port switches to the new baud rate. The step itself then sends a
 								// plain "AT" at the new speed to confirm the link.
-								if (cf.ConnType == 0) { // switch speed only on serial connection
+								if (cf.ConnType == (int)TerminalForm.CONN_TYPE.CONN_USB) { // switch speed only on serial connection
 									cf.ConnSendMessage(cmdList[sequenceStep] + "\r");
 									Thread.Sleep(100);
 									cf.SerialConn.DiscardInBuffer();
@@ -420,7 +420,7 @@ namespace UniTerm
 							break;
 						// Over network connections the reboot step gets no reply, so another timer
 						// on the form stands in for it.
-						case 11: if (cf.ConnType != 0){	cf.falseOKTimer.Start(); } break; // device does not rspond on this 
+						case 11: if (cf.ConnType != (int)TerminalForm.CONN_TYPE.CONN_USB){	cf.falseOKTimer.Start(); } break; // device does not rspond on this 
 						}
 						break;
 						}
@@ -526,9 +526,9 @@ namespace UniTerm
 				if(cmdList != null) {
 					// When idle, state 1 marks that a sequence was already built, so it is ready
 					// to start again.
-					sequenceState = 1;
+					sequenceState = (int)TerminalForm.CmdState.loaded;
 				} else {
-					sequenceState = 0;
+					sequenceState = (int)TerminalForm.CmdState.idle;
 				}
 			}
 
@@ -539,7 +539,7 @@ namespace UniTerm
 				connectionTimeout.Enabled = false;
 				// The sequence starts on connect only when it was waiting for a connection in
 				// state 10.
-				if (sequenceState == 10) { // start sequence
+				if (sequenceState == (int)TerminalForm.CmdState.connecting) { // start sequence
 					startSequence();
 				}
 			}
@@ -597,7 +597,7 @@ namespace UniTerm
 	private void sequenceTimer_Elapsed(object sender, ElapsedEventArgs e)
 	{
 		sequenceTimer.Enabled = false;
-		sequenceState = 8;
+		sequenceState = (int)TerminalForm.CmdState.timed_out;
 		cf.StatusUpdate("timeout " + sequenceStep + " reading: " + lastResponseReceived.Replace("\r","<CR>").Replace("\n","<LF>"));
 		stopSequence();
 	}

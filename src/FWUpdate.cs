@@ -791,7 +791,7 @@ namespace UniTerm
 		{
 			try
 			{
-				if (bcf.getConnType() == 1)
+				if (bcf.getConnType() == (int)TerminalForm.CONN_TYPE.CONN_SER_BOOT)
 				{
 					comPort = bcf.getModemConn();
 					// The port is reopened with the same name at 9600 8N1, which the loader uses,
@@ -860,7 +860,7 @@ namespace UniTerm
 					}
 
 
-					if (bcf.getConnType() == 1)
+					if (bcf.getConnType() == (int)TerminalForm.CONN_TYPE.CONN_SER_BOOT)
 					{
 						// restart connection
 						System.Threading.Thread.Sleep(2000);
