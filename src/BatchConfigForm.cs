@@ -236,12 +236,10 @@ namespace UniTerm
             public bool myEquals(string s1, string s2)
             {
                 int len = s1.Length;
-                int res1;
-                res1 = len;
 
                 if (s2.Length < len) return false;
 
-                return string.Equals(s1, s2.Substring(0, res1), StringComparison.OrdinalIgnoreCase);
+                return string.Equals(s1, s2.Substring(0, len), StringComparison.OrdinalIgnoreCase);
             }
 
             /// <summary>
@@ -966,12 +964,10 @@ namespace UniTerm
             public bool myEquals(string s1, string s2)
             {
                 int len = s1.Length;
-                int res1;
-                res1 = len;
 
                 if (s2.Length < len) return false;
 
-                return string.Equals(s1, s2.Substring(0, res1), StringComparison.OrdinalIgnoreCase);
+                return string.Equals(s1, s2.Substring(0, len), StringComparison.OrdinalIgnoreCase);
             }
 
             /// <summary>
@@ -1796,7 +1792,7 @@ namespace UniTerm
             {
                 // Maximum is the configure command count, so progressBarUpdate can pass the step
                 // number directly.
-                progressBar1.Maximum = (int)status;
+                progressBar1.Maximum = status;
                 progressBar1.Value = 0;
             }
         }
@@ -1812,7 +1808,7 @@ namespace UniTerm
             }
             else
             {
-                progressBar1.Value = (int)status;
+                progressBar1.Value = status;
             }
         }
 
@@ -1827,7 +1823,7 @@ namespace UniTerm
             }
             else
             {
-                progressBar2.Value = (int)status;
+                progressBar2.Value = status;
             }
         }
 
@@ -2369,12 +2365,10 @@ namespace UniTerm
         public bool myEquals(string s1, string s2)
         {
             int len = s1.Length;
-            int res1;
-            res1 = len;
 
             if (s2.Length < len) return false;
 
-            return string.Equals(s1, s2.Substring(0, res1), StringComparison.OrdinalIgnoreCase);
+            return string.Equals(s1, s2.Substring(0, len), StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>
@@ -2919,7 +2913,7 @@ namespace UniTerm
                                 {
                                     try
                                     {
-                                        ipPort = (int)UInt16.Parse(tempIpPort);
+                                        ipPort = UInt16.Parse(tempIpPort);
                                         if (ipPort < 0 || ipPort > 65535)
                                             throw new Exception("Port number out of range");
                                     }
@@ -2971,7 +2965,7 @@ namespace UniTerm
                                 {
                                     try
                                     {
-                                        ipPort = (int)UInt16.Parse(tempIpPort);
+                                        ipPort = UInt16.Parse(tempIpPort);
                                         if (ipPort < 0 || ipPort > 65535)
                                             throw new Exception("Port number out of range");
                                     }

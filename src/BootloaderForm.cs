@@ -340,8 +340,6 @@ namespace UniTerm
         byte[] ReadBytes(int n)
         {
             int i;
-            int useless = 0; // counter of useless characters
-            bool found = false;
             byte[] result = null;
             for (int retryCount = 0; retryCount < 50; retryCount++)
             {
@@ -349,7 +347,6 @@ namespace UniTerm
                 if (RXdataLen >= n)
                 {
                     result = dataReceived.Take(n).ToArray();
-                    found = true;
                     RXdataLen -= n;
                     if (RXdataLen > 0)
                     {
@@ -600,13 +597,6 @@ namespace UniTerm
             // The following assignment is a convenience taken with the assumption that the bulk of the data-to-send will be larger than the amount needed
             // to span one XMODEM packet.  Useful if we need to reset the BytesSentPartial due to a failed / missed transmission.
             int TotalBytesSentPartial = 0;
-
-            int BytesSentInPacket = 0;
-
-            // Base Byte Array.  This will be used in a later Array.Copy operation
-            // That is best kept outside of the subsequent block because it avoids the need 
-            // to release and request memory to / from the memory manager every iteration.
-            byte[] TempByteArr = null;
 
             // This is what the block characters will be initialized to (if bandwidth is lower than block size)
             byte ByteToInitializeWith = (byte)XMODEM_FullDotNET.ControlCharacters.SUB;

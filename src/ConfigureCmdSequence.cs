@@ -209,9 +209,8 @@ namespace UniTerm
 	public bool myEquals(string s1, string s2)
 	{
 		int l1 = s1.Length;
-		int l2 = l1;
 		if (s2.Length < l1) return false; // s1 has more characters than s2
-		else return String.Equals(s1,s2.Substring(0,l2),StringComparison.OrdinalIgnoreCase);
+		else return String.Equals(s1,s2.Substring(0,l1),StringComparison.OrdinalIgnoreCase);
 	}
 
 	/// <summary>

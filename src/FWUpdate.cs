@@ -271,7 +271,7 @@ namespace UniTerm
 
 		private byte[] ReadBytes(int n)
 		{
-			int toCopy, ofs = 0;
+			int toCopy;
 			bool found = false;
 			byte[] retS = null;
 
@@ -513,7 +513,6 @@ namespace UniTerm
 			int bytesCopied = 0;
 			int bytesSent = 0;
 			int bytesSent1 = 0;
-			int code;
 			byte[] part = null;
 
 			// Initialize this if needed
@@ -555,7 +554,6 @@ namespace UniTerm
 					}
 
 					int spaceAvailableToSend = dataToSend.Length - ofs;
-					int bytesToCopy;
 					int remaining = DataPacketToSend.Length - bytesCopied;
 					int left = (remaining < spaceAvailableToSend) ? remaining : spaceAvailableToSend;
 					Array.Copy(dataToSend, ofs, DataPacketToSend, bytesCopied, left);

@@ -618,9 +618,9 @@ namespace UniTerm
             {
                 try
                 {
-                    int rowIndex = (int)row.Index;
+                    int rowIndex = row.Index;
                     string cmdText = SequenceDataGridView.Rows[rowIndex].Cells[0].Value + "";
-                    if (cmdText.Contains((string)command))
+                    if (cmdText.Contains(command))
                         selIndex = rowIndex;
                 }
                 catch

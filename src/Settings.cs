@@ -42,7 +42,7 @@ namespace UniTerm
                 BaudRate = Int32.Parse(nparam[0]);
                 // Shorter binary length of BaudRate/1200 means slower speed: 9600→"1000"→0,
                 // 4800→"100"→1, 2400→"10"→2, 1200→"1"→3.
-                int tmpi = 4 - Convert.ToString((int)BaudRate / 1200, 2).Length;
+                int tmpi = 4 - Convert.ToString(BaudRate / 1200, 2).Length;
                 // Clamping maps anything faster than 9600 (19200/1200 = 16, "10000", gives -1) to
                 // index 0 and anything under 1200 ("0") to index 3.
                 if (tmpi < 0)

@@ -397,10 +397,9 @@ namespace UniTerm
         public bool myEquals(string s1, string s2)
             {
             int l = s1.Length;
-            int pos = l;
 
             if (s2.Length < l) return false;
-            return string.Equals(s1, s2.Substring (0,pos),StringComparison.OrdinalIgnoreCase);
+            return string.Equals(s1, s2.Substring (0,l),StringComparison.OrdinalIgnoreCase);
             }
 
         /// <summary>
