@@ -2390,29 +2390,29 @@ namespace UniTerm
                 if (i < NEW_CFG_DATA_IDX) continue;
                 try
                 {
-                    string objFullPath;
+                    string cellText;
                     switch (i)
                     {
                         case 5:
                             // The check-box cell holds the text "True" when loaded from a list and
                             // a bool when ticked in the grid; anything else gives "False".
-                            objFullPath = ((Convert.ToString(Row.Cells[i].Value) == "True") ? "True" : "False");
+                            cellText = ((Convert.ToString(Row.Cells[i].Value) == "True") ? "True" : "False");
                             break;
                         default: 
-                            objFullPath = (string)Row.Cells[i].Value;
+                            cellText = (string)Row.Cells[i].Value;
                             break;
                     }
 
                     // A cell may carry ';'-separated text. Only the part before the first ';' is
                     // used, and a literal trailing "\r" (backslash, r) is removed.
-                    string[] objParser = objFullPath.Split(';');
-                    if (objParser != null)
+                    string[] cellParts = cellText.Split(';');
+                    if (cellParts != null)
                     {
-                        if (objParser[0] != null)
+                        if (cellParts[0] != null)
                         {
-                            if (objParser[0].Length > 0)
+                            if (cellParts[0].Length > 0)
                             {
-                                string data = objParser[0];
+                                string data = cellParts[0];
                                 if (data.EndsWith("\\r"))
                                     data = data.Substring(0, data.Length - 2);
                                 switch (i)

@@ -102,13 +102,13 @@ namespace UniTerm
                     // The expected reply comes from column 1 of the current row. It is unescaped
                     // the same way as the command, so escapes typed in the grid compare as real
                     // characters.
-                    string lastCmdSent = Unescaper.Unescape((string)this.SequenceDataGridView[1, this.sequenceIndex].Value);
+                    string expectedResponse = Unescaper.Unescape((string)this.SequenceDataGridView[1, this.sequenceIndex].Value);
                     lastResponseReceived = e.Message.Trim();
 
                     // Only the tail of the trimmed reply has to match, ignoring case. An echoed
                     // command or other text before the expected answer still passes. For example,
                     // with "OK" expected, "AT\r\nOK" matches.
-                    if (string.Equals(lastCmdSent, Unescaper.Right(lastResponseReceived, lastCmdSent.Length), StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(expectedResponse, Unescaper.Right(lastResponseReceived, expectedResponse.Length), StringComparison.OrdinalIgnoreCase))
                     {
                         this.sequenceIndex++;
                         configCmdState = 2;
@@ -223,7 +223,7 @@ namespace UniTerm
         /// </summary>
         private bool SequenceSend(int sn)
         {
-            int delayMs = 0;
+            int timeoutMs = 0;
             bool returnStatus;
             // Rows.Count includes the grid's empty new-row placeholder, so the real command count
             // is one less. The count is taken again here because the grid may have been edited
@@ -235,12 +235,12 @@ namespace UniTerm
                 {
                     string msgPayloadStr = Unescaper.Unescape((string)this.SequenceDataGridView[0, sn].Value);
                     string timeout = Convert.ToString(this.SequenceDataGridView[2, sn].Value);
-                    delayMs = timeout.Length == 0 ? 0 : Convert.ToInt32(timeout);
+                    timeoutMs = timeout.Length == 0 ? 0 : Convert.ToInt32(timeout);
                     // The timeout column is clamped to at least 200 ms. An empty cell converts to
                     // 0 and so also becomes 200 ms.
-                    if (delayMs < 200)
-                        delayMs = 200;
-                    this.sequenceTimer.Interval = delayMs;
+                    if (timeoutMs < 200)
+                        timeoutMs = 200;
+                    this.sequenceTimer.Interval = timeoutMs;
                     // Starting the timer again restarts the countdown for each command. If no
                     // matching reply arrives in time, sequenceTimer_Elapsed stops the whole
                     // sequence.
@@ -279,7 +279,6 @@ namespace UniTerm
             {
                 sequenceTimer.Stop();
                 this.sequenceRunning = false;
-                this.StartButton.Text = "Start";
                 this.StartButton.Text = "Start";
                 this.SequenceDataGridView.Enabled = true;
                 this.UpButton.Enabled = true;

@@ -144,7 +144,7 @@ namespace UniTerm
         private delegate void cs_MessageReceivedEventThreadSafe(object sender, MessageReceivedEventArgs e);
         private delegate void sf_ConnectionStateChangedEventThreadSafe(object sender, ConnectionStateChangedEventArgs e);
         
-        private delegate void stopDelegateDelegate();
+        private delegate void stopSequenceThreadSafe();
         
         private TerminalForm cf = null;
         private System.Timers.Timer sequenceTimer;
@@ -288,7 +288,7 @@ namespace UniTerm
         public void stopSequence()
             {
             if (cf.InvokeRequired)
-                cf.Invoke(new stopDelegateDelegate(stopSequence), new object[] { });
+                cf.Invoke(new stopSequenceThreadSafe(stopSequence), new object[] { });
             else
                 {
                 if (isRunning())
