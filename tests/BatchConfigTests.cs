@@ -152,7 +152,7 @@ public class BatchConfigTests
         }
     }
 
-    static int Count(string text, string line)
+    internal static int Count(string text, string line)
     {
         return text.Split(new[] { line }, StringSplitOptions.None).Length - 1;
     }

@@ -33,16 +33,25 @@ public class FirmwareUpdateTests
     }
 
     /// <summary>
-    /// Connects the main window, uploads the file in the firmware update window and waits for
-    /// the given end line in the main window's log, then for the window's Upload button.
+    /// Connects the main window and starts the upload of the file in the firmware update window.
     /// </summary>
-    static void Upload(TerminalForm form, string path, string end, int timeoutMs = 60000)
+    static Form StartUpload(TerminalForm form, string path)
     {
         Connect(form);
         Ui.Menu(form, "firmwareUpdateToolStripMenuItem");
         Form bootloader = Application.OpenForms.OfType<BootloaderForm>().Single();
         Ui.Find<TextBox>(bootloader, "textBox1").Text = path;
         Ui.Click(bootloader, "button2");
+        return bootloader;
+    }
+
+    /// <summary>
+    /// Uploads the file and waits for the given end line in the main window's log, then for the
+    /// window's Upload button.
+    /// </summary>
+    static void Upload(TerminalForm form, string path, string end, int timeoutMs = 60000)
+    {
+        Form bootloader = StartUpload(form, path);
         Ui.WaitFor(() => Log(form).Contains(end), timeoutMs, "the end of the upload");
         Ui.WaitFor(() => Ui.Find<Button>(bootloader, "button2").Text == "Upload", 10000, "the end of the task");
         bootloader.Close();
@@ -95,11 +104,7 @@ public class FirmwareUpdateTests
         using (Dialogs boxes = new Dialogs())
         using (TerminalForm form = Terminal(0, port: StandIn.DirectLine))
         {
-            Connect(form);
-            Ui.Menu(form, "firmwareUpdateToolStripMenuItem");
-            Form bootloader = Application.OpenForms.OfType<BootloaderForm>().Single();
-            Ui.Find<TextBox>(bootloader, "textBox1").Text = path;
-            Ui.Click(bootloader, "button2");
+            Form bootloader = StartUpload(form, path);
             Ui.WaitFor(() => Log(form).Contains("Sending file"), 20000, "the transfer");
             bootloader.Close();
             Assert.Contains("Do you really want to abort running process?", boxes.Texts);

@@ -25,11 +25,6 @@ public class SequenceEditorTests
         return Ui.Find<StatusStrip>(editor, "statusStrip1").Items[0].Text;
     }
 
-    static int Count(string text, string line)
-    {
-        return text.Split(new[] { line }, System.StringSplitOptions.None).Length - 1;
-    }
-
     [Fact]
     public void StartWhileOfflineConnectsAndRunsTheRowsToTheEnd()
     {
@@ -49,7 +44,7 @@ public class SequenceEditorTests
             grid.Rows.RemoveAt(2);
             typeof(DataGridView).GetMethod("OnCellContentClick", BindingFlags.NonPublic | BindingFlags.Instance)
                 .Invoke(grid, new object[] { new DataGridViewCellEventArgs(0, 0) });
-            Ui.WaitFor(() => Count(Log(form), "WM-E1 4.12") == 2, 10000, "the answer to the clicked row");
+            Ui.WaitFor(() => BatchConfigTests.Count(Log(form), "WM-E1 4.12") == 2, 10000, "the answer to the clicked row");
         }
     }
 
